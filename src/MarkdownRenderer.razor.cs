@@ -1,0 +1,122 @@
+using Markdig;
+using Microsoft.AspNetCore.Components;
+using Microsoft.JSInterop;
+using System.Text.RegularExpressions;
+
+namespace Sailor.AI.EmbeddedChat;
+
+/// <summary>
+/// Renders model markdown as HTML with raw HTML disabled, framed tables, and external links opening
+/// in a new tab, then runs a JS decoration pass over the result.
+/// </summary>
+public class MarkdownRenderer : ComponentBase
+{
+    private Microsoft.AspNetCore.Components.ElementReference _root;
+
+    // Pipeline shared across renderer instances. Markdown via Markdig gives us
+    // headings, lists, code fences, inline code, blockquotes, tables and
+    // autolinks. Raw HTML is disabled — LLM output shouldn't be able to inject
+    // scripts through markdown pass-through.
+    private static readonly MarkdownPipeline Pipeline = new MarkdownPipelineBuilder()
+        .UseAdvancedExtensions()
+        .DisableHtml()
+        .Build();
+
+    // Absolute http(s) links that don't already carry a target open in a new tab.
+    private static readonly Regex ExternalLinkRegex = new Regex(
+        "<a href=\"(https?://[^\"]+)\"(?![^>]*\\btarget=)",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    [Parameter, EditorRequired] public string Source { get; set; } = string.Empty;
+    [Parameter] public string PlaceholderText { get; set; } = "(empty)";
+
+    // Whether the last `Source` / placeholder combination still needs its JS
+    // decoration pass applied. Initialised true so the first render decorates; the
+    // `ShouldRender` override keeps Blazor from re-rendering for unrelated parent
+    // state changes, and `OnAfterRenderAsync` is then the single place where the
+    // interop call lands.
+    private bool _needsDecoration = true;
+    private string? _renderedSource;
+    private string? _renderedPlaceholder;
+
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    {
+        // An empty Source shows the placeholder span. It captures no element reference and gets no
+        // decoration.
+        if (string.IsNullOrEmpty(Source))
+        {
+            __builder.OpenElement(0, "span");
+            __builder.AddAttribute(1, "class", "text-muted small");
+            __builder.AddContent(2, PlaceholderText);
+            __builder.CloseElement();
+            return;
+        }
+
+        __builder.OpenElement(3, "div");
+        __builder.AddAttribute(4, "class", "markdown-content");
+        __builder.AddElementReferenceCapture(5, __value => _root = __value);
+        __builder.AddContent(6, (MarkupString)RenderedHtml);
+        __builder.CloseElement();
+    }
+
+    /// <summary>
+    /// RenderedHtml re-parses the markdown on every render, so unrelated parent updates are skipped
+    /// unless the inputs changed or decoration is still pending.
+    /// </summary>
+    protected override bool ShouldRender() =>
+        _needsDecoration
+        || Source != _renderedSource
+        || PlaceholderText != _renderedPlaceholder;
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        // Inputs are recorded before the interop call. If decoration fails, _needsDecoration stays
+        // true and the next parent render retries.
+        _renderedSource = Source;
+        _renderedPlaceholder = PlaceholderText;
+        _needsDecoration = !string.IsNullOrEmpty(Source);
+        if (!_needsDecoration) return;   // empty/placeholder state carries no artefacts
+        try
+        {
+            await _js.InvokeVoidAsync("sailorMarkdown.decorate", _root);
+            _needsDecoration = false;    // only after the interop call succeeded
+        }
+        catch (JSDisconnectedException) { }
+        catch (TaskCanceledException) { }
+        catch (JSException) { }
+    }
+
+    [Inject] private IJSRuntime _js { get; set; } = null!;
+
+    private string RenderedHtml
+    {
+        get
+        {
+            using var writer = new StringWriter();
+            var renderer = new Markdig.Renderers.HtmlRenderer(writer);
+            Pipeline.Setup(renderer);
+            // The replacement must follow Setup, which installs the default table renderer;
+            // replacing before it would be overwritten.
+            renderer.ObjectRenderers.Replace<Markdig.Extensions.Tables.HtmlTableRenderer>(
+                new Rendering.FramedTableRenderer());
+            // Table spacing is normalised before parsing so that tables are recognised.
+            var ast = Markdown.Parse(NormalizeTableSpacing(Source ?? string.Empty), Pipeline);
+            renderer.Render(ast);
+            var html = writer.ToString();
+            // Runs over the finished HTML. Only double-quoted absolute http(s) hrefs written as
+            // the first attribute are rewritten; relative, mailto and anchors already carrying a
+            // target are left alone.
+            html = ExternalLinkRegex.Replace(
+                html,
+                "<a href=\"$1\" target=\"_blank\" rel=\"noopener noreferrer\"");
+            return html;
+        }
+    }
+
+    /// <summary>
+    /// Delegates to <see cref="Shared.Formatting.MarkdownTableSpacing"/>.
+    /// </summary>
+    internal static string NormalizeTableSpacing(string src) =>
+        Shared.Formatting.MarkdownTableSpacing.Normalize(src);
+
+}

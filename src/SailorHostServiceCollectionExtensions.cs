@@ -1,0 +1,35 @@
+namespace Sailor.AI.EmbeddedChat;
+
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Sailor.AI.EmbeddedChat.Contracts.Sessions;
+
+/// <summary>Registers the embedded site's Sailor session.</summary>
+public static class SailorHostServiceCollectionExtensions
+{
+    /// <summary>
+    /// Registers the embedded Sailor session. <paramref name="systemId"/> is the product's
+    /// assistant system id, used when the configuration gives none.
+    /// </summary>
+    /// <param name="services">The services.</param>
+    /// <param name="configuration">Configuration carrying the SailorIntegration section.</param>
+    /// <param name="systemId">The embedding product's assistant system id.</param>
+    public static IServiceCollection AddSailorEmbeddedChat(this IServiceCollection services, IConfiguration configuration, string systemId)
+    {
+        // A configured SystemId wins and is trimmed, and the argument is used only when it is
+        // blank. The localStorage key is derived from this value.
+        services.AddOptions<SailorHostOptions>()
+            .Bind(configuration.GetSection(SailorHostOptions.Section))
+            .PostConfigure(o => o.SystemId = string.IsNullOrWhiteSpace(o.SystemId) ? systemId : o.SystemId.Trim());
+
+        // Bind calls time out after 30 seconds, and BindAsync turns that timeout into the
+        // retryable error.
+        services
+            .AddHttpClient(SailorHostSession.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(30));
+
+        services.AddScoped<SailorHostSession>();
+        // The interface resolves the same scoped instance, so both share one binding and one gate.
+        services.AddScoped<ISailorSessionProvider>(provider => provider.GetRequiredService<SailorHostSession>());
+        return services;
+    }
+}
