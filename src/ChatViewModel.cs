@@ -81,7 +81,7 @@ public sealed class ChatViewModel
 
     /// <summary>SignalR transport state. Components use it to render an "offline" badge and
     /// to gate input submission while disconnected.</summary>
-    public ChatConnectionStatus Connection { get; private set; } = ChatConnectionStatus.Connected;
+    public ChatConnectionStatus Connection { get; private set; } = ChatConnectionStatus.Connecting;
 
     public void SetConnection(ChatConnectionStatus status)
     {
@@ -101,10 +101,9 @@ public sealed class ChatViewModel
     /// the bounded budget would evict everything else after a few hundred deltas.</summary>
     private static readonly HashSet<string> NoisyEventTypes = new(StringComparer.Ordinal)
     {
-        "text_delta",
-        "tool_progress",
+        "TextDeltaEvent",
+        "ToolProgressEvent",
         "ReasoningDeltaEvent",
-        "reasoning_delta",
     };
 
     public ChatViewModel(Guid chatId, Guid instanceId)
@@ -328,7 +327,7 @@ public sealed class ChatViewModel
         var existing = Turns.LastOrDefault(t => t.Role == "assistant" && t.ToolUseId == p.ToolUseId);
         if (existing is not null)
         {
-            existing.ToolStatus = p.IsError ? ToolUseStatus.Error : ToolUseStatus.Complete;
+            existing.ToolStatus = p.IsError ? ToolUseStatus.Error : ToolUseStatus.Done;
             existing.ToolResultPreview = p.Preview;
             existing.IsError = p.IsError;
         }

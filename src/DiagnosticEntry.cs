@@ -22,8 +22,8 @@ public sealed record DiagnosticEntry(
     DiagnosticSeverity Severity,
     string Summary,
     string FullPayloadJson,
-    string? ToolName,
-    string? ToolUseId)
+    string? ToolName = null,
+    string? ToolUseId = null)
 {
     private static readonly JsonSerializerOptions PrettyJson = new()
     {
@@ -60,9 +60,9 @@ public sealed record DiagnosticEntry(
         // event type produced.
         var (severity, summary, toolName, toolUseId) = SummarizeFromEnvelope(eventType, payload);
 
-        // Append estimated cost for iteration_completed and turn_completed rows.
-        // turn_completed aggregates all iterations, so its estimate covers the whole turn.
-        if (pricing is not null && (eventType == "iteration_completed" || eventType == "turn_completed"))
+        // Append estimated cost for IterationCompletedEvent and TurnCompletedEvent rows.
+        // TurnCompletedEvent aggregates all iterations, so its estimate covers the whole turn.
+        if (pricing is not null && (eventType == "IterationCompletedEvent" || eventType == "TurnCompletedEvent"))
         {
             // Only the camelCase token names are read here, unlike TryGetString, so a payload with
             // PascalCase-only token fields gets no cost suffix.
@@ -144,13 +144,13 @@ public sealed record DiagnosticEntry(
 
         switch (eventType)
         {
-            case "iteration_started":
+            case "IterationStartedEvent":
                 return (DiagnosticSeverity.Info,
                     "iteration " + (TryGetString(payload, "iteration") ?? "?"),
                     null,
                     null);
 
-            case "iteration_completed":
+            case "IterationCompletedEvent":
             {
                 var iter = TryGetString(payload, "iteration") ?? "?";
                 var stopReason = TryGetString(payload, "stopReason");
@@ -176,13 +176,13 @@ public sealed record DiagnosticEntry(
                 return (DiagnosticSeverity.Info, s, null, null);
             }
 
-            case "text_delta":
+            case "TextDeltaEvent":
             {
                 var text = TryGetString(payload, "text") ?? string.Empty;
                 return (DiagnosticSeverity.Info, Truncate(text, 80), null, null);
             }
 
-            case "tool_use_started":
+            case "ToolUseStartedEvent":
             {
                 // Truncated raw preview of the arguments when the payload carries them.
                 var preview = "";
@@ -198,7 +198,7 @@ public sealed record DiagnosticEntry(
                 return (DiagnosticSeverity.Info, "→ " + (toolName ?? "(tool)") + preview, toolName, toolUseId);
             }
 
-            case "tool_use_completed":
+            case "ToolUseCompletedEvent":
             {
                 // A missing or non-boolean isError counts as success.
                 var isError = TryGetBool(payload, "isError") ?? false;
@@ -208,7 +208,7 @@ public sealed record DiagnosticEntry(
                 return (sev, $"{glyph} {toolName ?? "(tool)"} — {Truncate(preview, 80)}", toolName, toolUseId);
             }
 
-            case "tool_progress":
+            case "ToolProgressEvent":
             {
                 // Show total + message in the compact summary.
                 var progress = TryGetString(payload, "progress");
@@ -221,23 +221,23 @@ public sealed record DiagnosticEntry(
                     toolUseId);
             }
 
-            case "tool_use_live_preview":
+            case "ToolUseLivePreviewEvent":
                 return (DiagnosticSeverity.Info,
                     $"live preview: {TryGetString(payload, "kind") ?? "?"} ({TryGetString(payload, "sessionId") ?? ""})",
                     toolName,
                     toolUseId);
 
             // Warning marks the point where the turn waits on user input.
-            case "form_opened":
+            case "FormOpenedEvent":
                 return (DiagnosticSeverity.Warning, "form opened — turn paused", toolName, toolUseId);
 
-            case "form_submitted":
+            case "FormSubmittedEvent":
                 return (DiagnosticSeverity.Info, "form submitted", toolName, toolUseId);
 
-            case "form_cancelled":
+            case "FormCancelledEvent":
                 return (DiagnosticSeverity.Warning, "form cancelled", toolName, toolUseId);
 
-            case "turn_completed":
+            case "TurnCompletedEvent":
             {
                 var iters = TryGetString(payload, "iterations") ?? "?";
                 var inTotal = TryGetString(payload, "inputTokens");
@@ -255,13 +255,13 @@ public sealed record DiagnosticEntry(
                 return (DiagnosticSeverity.Info, s, null, null);
             }
 
-            case "turn_failed":
+            case "TurnFailedEvent":
                 return (DiagnosticSeverity.Error,
                     TryGetString(payload, "reason") ?? "turn failed",
                     null,
                     null);
 
-            case "max_iterations_exceeded":
+            case "MaxIterationsExceededEvent":
                 return (DiagnosticSeverity.Error,
                     "max iterations: " + (TryGetString(payload, "iterations") ?? "?"),
                     null,

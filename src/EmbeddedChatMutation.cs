@@ -6,4 +6,4 @@ namespace Sailor.AI.EmbeddedChat;
 public sealed record EmbeddedChatMutation(
     Guid ChatId,
     EmbeddedChatMutationKind Kind,
-    string? Title);
+    string? Title = null);

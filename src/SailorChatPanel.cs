@@ -80,7 +80,7 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
     /// </summary>
     [Parameter] public Guid? InitialChatId { get; set; }
 
-    [Parameter] public RightPaneTab ActiveRightPaneTab { get; set; } = RightPaneTab.Details;
+    [Parameter] public RightPaneTab ActiveRightPaneTab { get; set; } = RightPaneTab.None;
     [Parameter] public EventCallback<RightPaneTab> OnSelectRightPaneTab { get; set; }
 
     [Parameter] public RenderFragment<EmbeddedLivePreviewContext>? LivePreviewContent { get; set; }
@@ -113,7 +113,7 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
     /// <summary>
     /// The Diagnostics pane's content from the embedded view model.
     /// </summary>
-    public IReadOnlyList<DiagnosticEntry> DiagnosticEvents => _vm?.DiagnosticEvents ?? Array.Empty<DiagnosticEntry>();
+    public IReadOnlyList<DiagnosticEntry> DiagnosticEvents => (IReadOnlyList<DiagnosticEntry>?)_vm?.DiagnosticEvents ?? Array.Empty<DiagnosticEntry>();
 
     /// <summary>
     /// True while a turn is in flight (composer drives its disabled state off
@@ -125,9 +125,9 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenElement(0, "div");
-        // The wider layout class applies only when a non-Details tab is active and a chat is
+        // The wider layout class applies only when a tab other than None is active and a chat is
         // loaded.
-        __builder.AddAttribute(1, "class", "sailor-embedded-chat tl-main " + (ActiveRightPaneTab != RightPaneTab.Details && _vm is not null ? "tl-main-with-logs" : ""));
+        __builder.AddAttribute(1, "class", "sailor-embedded-chat tl-main " + (ActiveRightPaneTab != RightPaneTab.None && _vm is not null ? "tl-main-with-logs" : ""));
         if (InitialChatId is null)
         {
             __builder.AddMarkupContent(2, "<div class=\"tl-empty-pane\"><h4>Select a chat to get started.</h4></div>");
@@ -191,7 +191,7 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
                 __builder.AddContent(40, LivePreviewContent(new EmbeddedLivePreviewContext(
                     preview,
                     FormOpen: _vm.OpenFormToolUseId is not null,
-                    OnDismiss: EventCallback.Factory.Create(this, () => _vm?.DismissLivePreview()))));
+                    Dismiss: EventCallback.Factory.Create(this, () => _vm?.DismissLivePreview()))));
             }
         }
         __builder.CloseElement();
@@ -290,6 +290,67 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
     // ------------------------------------------------------------------
     // Loading
     // ------------------------------------------------------------------
+
+    /// <summary>
+    /// Loads a chat into a fresh view model: its detail and last 500 events, then the live hub
+    /// and a catch-up of whatever was persisted in between.
+    /// </summary>
+    private async Task LoadChatAsync(Guid chatId, CancellationToken cancellationToken = default)
+    {
+        // Bumping the generation makes every pending callback, catch-up and refresh for the
+        // previous chat drop its result.
+        var generation = ++_navigationGeneration;
+        if (_vm is not null) _vm.OnChanged -= HandleViewModelChanged;
+        await DisposeHubAsync();
+        EnsureClient();
+        // Created before the first request, so the token bootstrap asks for this chat.
+        var vm = new ChatViewModel(chatId, _session?.Bootstrap.InstanceId ?? Guid.Empty);
+        vm.OnChanged += HandleViewModelChanged;
+        _vm = vm;
+        try
+        {
+            await _eventGate.WaitAsync(cancellationToken);
+            // Buffering stays on until the catch-up below drains it, so a live event that arrives
+            // before the catch-up cannot move the cursor past events not yet replayed.
+            BeginEventBuffering(chatId, generation);
+            var hydrated = false;
+            try
+            {
+                var detail = await _client!.GetAsync(chatId, cancellationToken);
+                var events = await _client.GetEventsAsync(chatId, 500, cancellationToken);
+                if (generation != _navigationGeneration) return;
+                if (detail is null)
+                {
+                    vm.SetError("Chat not found.");
+                    return;
+                }
+                vm.HydrateFromDetail(detail);
+                HydratePersistedEvents(events);
+                hydrated = true;
+            }
+            finally
+            {
+                // Without a hydrated chat no catch-up follows, so the buffer is drained here.
+                if (!hydrated) DrainEventBufferLocked(chatId, generation);
+                _eventGate.Release();
+            }
+
+            try
+            {
+                await EnsureHubAsync(chatId, generation);
+            }
+            finally
+            {
+                // Runs even when the hub could not start, so the buffer is always drained.
+                await CatchUpAndDrainEventsAsync(chatId, generation, cancellationToken);
+            }
+        }
+        catch (Exception ex) when (generation == _navigationGeneration)
+        {
+            Logger.LogWarning(ex, "Failed to load chat {ChatId}", chatId);
+            await HandleRequestFailureAsync(ex, "Failed to load chat");
+        }
+    }
 
     /// <summary>Lazy-init the HTTP client + chat dispatcher.</summary>
     private void EnsureClient()
@@ -833,7 +894,7 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
             var context = new NativeArtifactRenderContext(descriptor, "en-US", PrintFidelity: false);
             try
             {
-                _vm.AppendExtensionBlock(renderer.Render(context), messageId: envelope!.ToolUseId);
+                _vm.AppendExtensionBlock(renderer.Render(context), toolUseId: envelope!.ToolUseId);
                 return;
             }
             catch (Exception ex)
@@ -852,7 +913,7 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(1, nameof(NativeArtifactFallback.Title), descriptor.Title);
             builder.AddComponentParameter(2, nameof(NativeArtifactFallback.Kind), descriptor.Kind);
             builder.CloseComponent();
-        }), messageId: envelope!.ToolUseId);
+        }), toolUseId: envelope!.ToolUseId);
     }
 
     private void HydrateNativeArtifacts(IReadOnlyList<ChatEventDto> events)

@@ -2,7 +2,10 @@ namespace Sailor.AI.EmbeddedChat;
 
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Microsoft.JSInterop;
 using Sailor.AI.EmbeddedChat.Contracts.Sessions;
+using Stingray.UserManagement.Sso.Client;
 
 /// <summary>Registers the embedded site's Sailor session.</summary>
 public static class SailorHostServiceCollectionExtensions
@@ -27,7 +30,13 @@ public static class SailorHostServiceCollectionExtensions
         services
             .AddHttpClient(SailorHostSession.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(30));
 
-        services.AddScoped<SailorHostSession>();
+        // The constructor is internal and takes the token as a delegate, so the container gets a
+        // factory that hands it the sign-in client's token accessor.
+        services.AddScoped(provider => new SailorHostSession(
+            provider.GetRequiredService<ISsoAccessTokenAccessor>().GetAccessTokenAsync,
+            provider.GetRequiredService<IHttpClientFactory>(),
+            provider.GetRequiredService<IJSRuntime>(),
+            provider.GetRequiredService<IOptions<SailorHostOptions>>()));
         // The interface resolves the same scoped instance, so both share one binding and one gate.
         services.AddScoped<ISailorSessionProvider>(provider => provider.GetRequiredService<SailorHostSession>());
         return services;

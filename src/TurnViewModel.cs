@@ -118,7 +118,7 @@ public sealed class TurnViewModel
                 ToolUseId = t.ToolUseId,
                 ToolName = t.ToolName,
                 IsError = errored,
-                ToolStatus = isToolSlot ? errored ? ToolUseStatus.Error : ToolUseStatus.Completed : null,
+                ToolStatus = isToolSlot ? errored ? ToolUseStatus.Error : ToolUseStatus.Done : null,
                 ToolArguments = args,
                 ToolArgumentsTruncated = false
             };
