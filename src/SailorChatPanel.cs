@@ -503,7 +503,9 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
             await _eventGate.WaitAsync();
             try
             {
-                DispatchWireEventLocked(envelope, chatId, generation);
+                // The view model changes on the renderer's dispatcher, so a render never walks the
+                // transcript while an event changes it.
+                await InvokeAsync(() => DispatchWireEventLocked(envelope, chatId, generation));
             }
             finally
             {
@@ -525,7 +527,8 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
             return Task.CompletedTask;
         };
 
-        _hub.Reconnected += async _ =>
+        // The catch-up changes the view model, so it runs on the renderer's dispatcher.
+        _hub.Reconnected += _ => InvokeAsync(async () =>
         {
             if (generation != _navigationGeneration) return;
             try
@@ -580,7 +583,7 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
                     _vm.SetConnection(ChatConnectionStatus.Reconnecting);
                 }
             }
-        };
+        });
 
         _hub.Closed += _ =>
         {

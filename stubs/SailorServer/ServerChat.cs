@@ -184,7 +184,7 @@ public sealed class ServerChat(Guid id, string user, ChatStore store)
 
             if (Has("fail"))
             {
-                await EmitAsync("TurnFailedEvent", new TurnFailedPayload($"The message asked the turn to fail after {words.Length} words."));
+                await EndAsync("TurnFailedEvent", new TurnFailedPayload($"The message asked the turn to fail after {words.Length} words."));
                 return;
             }
 
@@ -195,7 +195,7 @@ public sealed class ServerChat(Guid id, string user, ChatStore store)
 
             if (Has("slow"))
             {
-                text.Append(string.Concat(Enumerable.Range(1, 30).Select(i => $" Step {i} of 30.")));
+                text.Append(string.Concat(Enumerable.Range(1, 10).Select(i => $" Step {i} of 10.")));
             }
 
             await StreamAsync(text.ToString(), "TextDeltaEvent", t => new TextDeltaPayload(t), delay, streamed, ct);
@@ -227,11 +227,11 @@ public sealed class ServerChat(Guid id, string user, ChatStore store)
             await EmitAsync("IterationCompletedEvent", new IterationCompletedPayload(1, "end_turn", input, output, cached));
             if (Has("loop"))
             {
-                await EmitAsync("MaxIterationsExceededEvent", new MaxIterationsExceededPayload(1));
+                await EndAsync("MaxIterationsExceededEvent", new MaxIterationsExceededPayload(1));
                 return;
             }
 
-            await EmitAsync("TurnCompletedEvent", new TurnCompletedPayload(text.ToString(), 1, input, output, cached));
+            await EndAsync("TurnCompletedEvent", new TurnCompletedPayload(text.ToString(), 1, input, output, cached));
         }
         catch (OperationCanceledException)
         {
@@ -243,9 +243,16 @@ public sealed class ServerChat(Guid id, string user, ChatStore store)
                 }
             }
 
-            await EmitAsync("TurnCancelledEvent", new TurnCancelledPayload("user"));
+            await EndAsync("TurnCancelledEvent", new TurnCancelledPayload("user"));
         }
         finally
+        {
+            End();
+        }
+
+        // The turn stops counting as running before its last event goes out, so a message sent
+        // on that event is accepted.
+        void End()
         {
             lock (Gate)
             {
@@ -255,6 +262,12 @@ public sealed class ServerChat(Guid id, string user, ChatStore store)
                     _running = null;
                 }
             }
+        }
+
+        Task EndAsync(string eventType, object payload)
+        {
+            End();
+            return EmitAsync(eventType, payload);
         }
     }
 
