@@ -301,12 +301,13 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
         // previous chat drop its result.
         var generation = ++_navigationGeneration;
         if (_vm is not null) _vm.OnChanged -= HandleViewModelChanged;
-        await DisposeHubAsync();
-        EnsureClient();
-        // Created before the first request, so the token bootstrap asks for this chat.
+        // Created before the first await: a parameter update during the load then finds this chat
+        // and starts no second load, and the token bootstrap asks for this chat.
         var vm = new ChatViewModel(chatId, _session?.Bootstrap.InstanceId ?? Guid.Empty);
         vm.OnChanged += HandleViewModelChanged;
         _vm = vm;
+        await DisposeHubAsync();
+        EnsureClient();
         try
         {
             await _eventGate.WaitAsync(cancellationToken);

@@ -8,6 +8,9 @@ using SailorChatHost.Components;
 using Stingray.UserManagement.Sso.Client;
 
 WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
+// The example runs from its build output, where the library's and the framework's assets are
+// served only with static web assets on.
+builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddSailorEmbeddedChat(builder.Configuration, "sailor-chat-host");
 builder.Services.AddSingleton<ISsoAccessTokenAccessor>(new UnsignedSsoTokenAccessor(
@@ -16,11 +19,12 @@ builder.Services.AddSingleton<ISsoAccessTokenAccessor>(new UnsignedSsoTokenAcces
 builder.Services.AddScoped<IEmbeddedFileTransfer, SailorFileTransfer>();
 
 WebApplication app = builder.Build();
-// ApexCharts comes from npm (examples/start installs it) and is served beside the app.
-string apexCharts = Path.Combine(app.Environment.ContentRootPath, "node_modules", "apexcharts", "dist");
-if (Directory.Exists(apexCharts))
+// ApexCharts, Bootstrap and its icons come from npm (examples/start installs them) and are served
+// beside the app.
+string packages = Path.Combine(app.Environment.ContentRootPath, "node_modules");
+if (Directory.Exists(packages))
 {
-    app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(apexCharts), RequestPath = "/lib/apexcharts" });
+    app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(packages), RequestPath = "/lib" });
 }
 
 app.UseAntiforgery();

@@ -32,6 +32,22 @@ public sealed class PanelJobTests(SailorServerFixture server)
     }
 
     [Fact]
+    public async Task ANewChatReplacesTheOpenOneEvenWhenTheHostRendersDuringTheLoad()
+    {
+        using PanelHarness h = await PanelHarness.OpenAsync(server);
+        h.SendAndWait("first chat", "You wrote");
+        SailorEmbeddedSession fresh = await h.Sessions.StartNewChatAsync();
+        Assert.NotEqual(h.ChatId, fresh.Bootstrap.ChatId);
+
+        h.Panel.Render(p => p.Add(x => x.InitialChatId, fresh.Bootstrap.ChatId));
+        h.Panel.Render(p => p.Add(x => x.InitialChatId, fresh.Bootstrap.ChatId));
+        h.WaitFor(() => Assert.Equal("New chat", h.Panel.Find(".tl-header-title").TextContent));
+        Assert.Empty(h.Panel.FindAll(".tl-bubble-user"));
+        h.SendAndWait("second", "You wrote 1 words");
+        h.WaitFor(() => Assert.Contains("/ 200k", h.Panel.Find(".tl-usage-context").TextContent));
+    }
+
+    [Fact]
     public async Task AFailedSendRemovesItsBubbleAndShowsTheError()
     {
         using PanelHarness h = await PanelHarness.OpenAsync(server);
