@@ -45,8 +45,8 @@ public sealed class TurnViewModel
     // v0.4 slot-contract fields — async tool value ("answer now, deliver later").
     // null when the assistant row is a regular message (ToolUseId is null), or on a pre-v0.4
     // transcript. For a v0.4 tool slot: ToolStatus is ALWAYS set explicitly
-    // (Completed/Running/Error, never the legacy-derived null). ToolResultPreview is the
-    // latest result preview (placeholder when Running, real result when Completed/Error).
+    // (Done/Running/Error, never the legacy-derived null). ToolResultPreview is the
+    // latest result preview (placeholder when Running, real result when Done/Error).
     // LatestProgress drives the per-slot progress bar when the tool emits progress notifications.
     public ToolUseStatus? ToolStatus { get; set; }
     public string ToolResultPreview { get; set; }
@@ -107,7 +107,7 @@ public sealed class TurnViewModel
 
             // Blocks are decoded only for plain assistant messages, so tool slots and user rows
             // get null even when the stored turn has blocks. A stored turn's ToolStatus is only
-            // ever Completed or Error, never Running. Truncation is always reported as false here.
+            // ever Done or Error, never Running. Truncation is always reported as false here.
             var vm = new TurnViewModel
             {
                 Id = t.Id,
