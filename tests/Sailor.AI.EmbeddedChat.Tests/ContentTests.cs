@@ -56,6 +56,40 @@ public sealed class ContentTests : BunitContext
     }
 
     [Fact]
+    public void MarkdownFramesTablesOpensExternalLinksInANewTabAndEscapesHtml()
+    {
+        IRenderedComponent<MarkdownRenderer> markdown = Render<MarkdownRenderer>(p => p.Add(x => x.Source,
+            "**Totals**\n| a | b |\n|---|---|\n| 1 | 2 |\nAfter [site](https://example.org) and [here](/local) <script>x</script>"));
+
+        Assert.Equal(["1", "2"], markdown.FindAll(".md-table-frame .md-table-wrap table.markdown-table td").Select(td => td.TextContent));
+        Assert.Single(markdown.FindAll(".md-table-frame > .md-table-expand"));
+        Assert.Equal("_blank", markdown.Find("a[href='https://example.org']").GetAttribute("target"));
+        Assert.Null(markdown.Find("a[href='/local']").GetAttribute("target"));
+        Assert.Empty(markdown.FindAll("script"));
+    }
+
+    [Fact]
+    public void AToolChipShowsProgressOnlyWhileRunningAndExpandsToArgumentsAndResult()
+    {
+        IRenderedComponent<ToolUseChip> chip = Render<ToolUseChip>(p => p
+            .Add(x => x.ToolName, "search")
+            .Add(x => x.Status, ToolUseStatus.Running)
+            .Add(x => x.Progress, new ToolProgressSnapshot(30, 120, "page 3"))
+            .Add(x => x.Arguments, JsonSerializer.SerializeToElement(new { q = "cats" }))
+            .Add(x => x.ResultPreview, "3 hits"));
+
+        Assert.Equal("width: 25%", chip.Find(".tl-tool-chip-progress-fill").GetAttribute("style"));
+        Assert.Equal("page 3", chip.Find(".tl-tool-chip-progress-text").TextContent);
+        chip.Find(".tl-tool-chip-header").Click();
+        Assert.Contains("\"q\": \"cats\"", chip.Find(".tl-tool-chip-args-body").TextContent);
+        Assert.Equal("3 hits", chip.Find(".tl-tool-chip-result").TextContent);
+
+        chip.Render(p => p.Add(x => x.Status, ToolUseStatus.Error));
+        Assert.Empty(chip.FindAll(".tl-tool-chip-progress"));
+        Assert.Equal(("failed", "tl-tool-chip tl-tool-error"), (chip.Find(".tl-tool-chip-status").TextContent, chip.Find("div").ClassName));
+    }
+
+    [Fact]
     public void DownloadNamesAndTypesFollowBytesThenHintThenExtension()
     {
         byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A];

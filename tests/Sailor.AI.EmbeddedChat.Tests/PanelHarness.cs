@@ -1,5 +1,7 @@
 namespace Sailor.AI.EmbeddedChat.Tests;
 
+using System.Net;
+using System.Net.Sockets;
 using Bunit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
@@ -66,9 +68,10 @@ public sealed class PanelHarness : IDisposable
         Action<ComponentParameterCollectionBuilder<SailorChatPanel>>? parameters = null,
         Guid? chatId = null,
         TimeSpan? tokenLifetime = null,
-        Func<SailorChatConfiguration, SailorChatConfiguration>? configure = null)
+        Func<SailorChatConfiguration, SailorChatConfiguration>? configure = null,
+        Uri? sailor = null)
     {
-        BunitContext context = CreateContext(server.BaseUri, tokenLifetime);
+        BunitContext context = CreateContext(sailor ?? server.BaseUri, tokenLifetime);
         ISailorSessionProvider sessions = context.Services.GetRequiredService<ISailorSessionProvider>();
         SailorEmbeddedSession session = await sessions.GetOrRefreshAsync(new EmbeddedSessionRequest(EmbeddedSessionRefreshReason.InitialBootstrap, chatId), CancellationToken.None);
         IRenderedComponent<SailorChatPanel> panel = context.Render<SailorChatPanel>(p =>
@@ -108,4 +111,77 @@ public sealed class PanelHarness : IDisposable
     }
 
     public void Dispose() => Context.Dispose();
+}
+
+/// <summary>A loopback TCP relay to the server whose connections a test can cut, as a network drop would.</summary>
+public sealed class CuttableRelay : IDisposable
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly List<TcpClient> _open = [];
+
+    public CuttableRelay(Uri target)
+    {
+        _listener.Start();
+        _ = RelayAsync(target);
+    }
+
+    public Uri BaseUri => new($"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/");
+
+    /// <summary>Gets or sets a value indicating whether new connections go through; refused ones are reset.</summary>
+    public bool Accepting { get; set; } = true;
+
+    /// <summary>Resets every open connection.</summary>
+    public void Cut()
+    {
+        lock (_open)
+        {
+            _open.ForEach(c => c.Client.Close(0));
+            _open.Clear();
+        }
+    }
+
+    public void Dispose()
+    {
+        _listener.Stop();
+        Cut();
+    }
+
+    private async Task RelayAsync(Uri target)
+    {
+        while (true)
+        {
+            TcpClient client = await _listener.AcceptTcpClientAsync();
+            if (!Accepting)
+            {
+                client.Client.Close(0);
+                continue;
+            }
+
+            TcpClient server = new();
+            await server.ConnectAsync(target.Host, target.Port);
+            lock (_open)
+            {
+                _open.AddRange([client, server]);
+            }
+
+            _ = PumpAsync(client, server);
+            _ = PumpAsync(server, client);
+        }
+    }
+
+    private static async Task PumpAsync(TcpClient from, TcpClient to)
+    {
+        try
+        {
+            await from.GetStream().CopyToAsync(to.GetStream());
+        }
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException)
+        {
+            // The other side was cut.
+        }
+        finally
+        {
+            to.Client.Close(0);
+        }
+    }
 }

@@ -4,6 +4,8 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
+using System.Net.Http.Json;
+using Sailor.AI.EmbeddedChat.Contracts.Chat;
 using Sailor.AI.EmbeddedChat.Contracts.Sessions;
 using SailorChatHost;
 
@@ -278,6 +280,34 @@ public sealed class PanelJobTests(SailorServerFixture server)
         Assert.Single(second.Panel.FindAll(".tl-bubble-user"));
         Assert.Contains(second.Panel.Instance.DiagnosticEvents, e => e.Type == "IterationStartedEvent");
         Assert.Single(second.Panel.Instance.DiagnosticEvents, e => e.Type == "TurnCompletedEvent");
+    }
+
+    [Fact]
+    public async Task AfterADroppedConnectionTheMissedTurnReplaysOnce()
+    {
+        using CuttableRelay relay = new(server.BaseUri);
+        using PanelHarness h = await PanelHarness.OpenAsync(server, sailor: relay.BaseUri);
+        relay.Accepting = false;
+        relay.Cut();
+        h.WaitFor(() => Assert.Contains("Reconnecting", h.Panel.Find(".tl-conn-badge").TextContent));
+
+        // Another tab of the same user sends a message while this panel is cut off.
+        SailorEmbeddedSession session = await h.Sessions.GetOrRefreshAsync(new EmbeddedSessionRequest(EmbeddedSessionRefreshReason.ExpiredToken, h.ChatId), CancellationToken.None);
+        using HttpClient other = new() { BaseAddress = server.BaseUri };
+        other.DefaultRequestHeaders.Authorization = new("Bearer", session.AccessToken);
+        (await other.PostAsJsonAsync($"api/Chats/{h.ChatId}/messages", new SendMessageRequestDto("while away", null))).EnsureSuccessStatusCode();
+        while ((await other.GetFromJsonAsync<ChatDetailsDto>($"api/Chats/{h.ChatId}"))!.TotalIterations == 0)
+        {
+            await Task.Delay(50);
+        }
+
+        relay.Accepting = true;
+        h.WaitFor(() =>
+        {
+            Assert.Contains("Live", h.Panel.Find(".tl-conn-badge").TextContent);
+            Assert.Contains("You wrote 2 words", Assert.Single(h.Panel.FindAll(".tl-bubble-assistant")).TextContent);
+        });
+        Assert.Single(h.Panel.Instance.DiagnosticEvents, e => e.Type == "TurnCompletedEvent");
     }
 
     [Fact]
