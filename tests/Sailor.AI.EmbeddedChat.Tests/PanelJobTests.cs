@@ -75,6 +75,16 @@ public sealed class PanelJobTests(SailorServerFixture server)
     }
 
     [Fact]
+    public async Task ATurnEndsFailedOrAtItsIterationLimit()
+    {
+        using PanelHarness h = await PanelHarness.OpenAsync(server);
+        h.SendAndWait("fail now", "The message asked the turn to fail after 2 words.");
+        Assert.Equal(DiagnosticSeverity.Error, h.Panel.Instance.DiagnosticEvents.Single(e => e.Type == "TurnFailedEvent").Severity);
+        h.SendAndWait("loop", "Turn ended after 1 iterations without a final response.");
+        Assert.Contains("You wrote 1 words", h.Panel.FindAll(".tl-bubble-assistant")[^1].TextContent);
+    }
+
+    [Fact]
     public async Task RenameCommitsOnEnterAndEscapeCancels()
     {
         List<EmbeddedChatMutation> mutations = [];
@@ -137,6 +147,8 @@ public sealed class PanelJobTests(SailorServerFixture server)
         h.Send("/diag");
         h.WaitFor(() => Assert.Equal(4, tabs.Count));
         Assert.All(tabs, t => Assert.Equal(RightPaneTab.Diagnostics, t));
+        h.Panel.Find("button[title='Show files']").Click();
+        Assert.Equal(RightPaneTab.Files, tabs[^1]);
     }
 
     [Fact]
