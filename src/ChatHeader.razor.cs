@@ -220,9 +220,10 @@ public class ChatHeader : ComponentBase
 
     private async Task HandleKeyDown(KeyboardEventArgs e)
     {
-        // Escape drops the draft without notifying anyone. The next edit reseeds it from Title.
+        // Escape drops the draft without notifying anyone: it is reseeded from Title, so the blur
+        // the browser fires as the input is removed commits nothing.
         if (e.Key == "Enter") await CommitEdit();
-        else if (e.Key == "Escape") _editing = false;
+        else if (e.Key == "Escape") { _editing = false; _draftTitle = Title; }
     }
 
     /// <summary>

@@ -305,10 +305,11 @@ public class Composer : ComponentBase, IAsyncDisposable
 
     /// <summary>
     /// Invoked from the keydown-guard JS module to send the current draft. Marked
-    /// <see cref="JSInvokableAttribute"/> so the browser can reach this from JS.
+    /// <see cref="JSInvokableAttribute"/> so the browser can reach this from JS. No event handler
+    /// renders afterwards on this path, so it renders itself once the send has cleared _sending.
     /// </summary>
     [JSInvokable]
-    public Task SendFromKeyboardAsync() => InvokeAsync(SendInternal);
+    public Task SendFromKeyboardAsync() => InvokeAsync(async () => { await SendInternal(); StateHasChanged(); });
 
     /// <summary>
     /// _selfRef is still null if the component is disposed before its first render completed.

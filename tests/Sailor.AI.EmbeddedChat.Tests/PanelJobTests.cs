@@ -136,8 +136,10 @@ public sealed class PanelJobTests(SailorServerFixture server)
         h.SendAndWait("hi", "You wrote");
         IReadOnlyList<DiagnosticEntry> Rows() => h.Panel.Instance.DiagnosticEvents;
 
-        h.Send("/clear");
-        h.WaitFor(() => Assert.Empty(Rows()));
+        h.Panel.Find(".tl-composer-textarea").Input("/clear");
+        await h.Panel.FindComponent<Composer>().Instance.SendFromKeyboardAsync();
+        Assert.Empty(Rows());
+        Assert.False(h.Panel.Find(".tl-composer-textarea").HasAttribute("disabled"));
         h.Send("/help");
         h.WaitFor(() => Assert.Contains(Rows(), e => e.Type == "/help" && e.Summary.StartsWith("Available: /help")));
         h.Send("/cost");
@@ -329,8 +331,11 @@ public sealed class PanelJobTests(SailorServerFixture server)
         using PanelHarness h = await PanelHarness.OpenAsync(server, p => p.Add(x => x.OnFatalError, e => fatal.Add(e)), tokenLifetime: TimeSpan.FromSeconds(2));
         await Task.Delay(TimeSpan.FromSeconds(3));
         h.WaitFor(() => h.Panel.Find(".tl-header-actions .btn-outline-secondary").Click());
-        h.WaitFor(() => Assert.Equal("session_expired", Assert.Single(fatal).Code));
-        Assert.Equal("Your session has expired.", h.Panel.Find(".tl-banner-error").TextContent);
+        h.WaitFor(() =>
+        {
+            Assert.Equal("session_expired", Assert.Single(fatal).Code);
+            Assert.Equal("Your session has expired.", h.Panel.Find(".tl-banner-error").TextContent);
+        });
     }
 
     [Fact]
