@@ -200,8 +200,10 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
         JsonElement root;
         try
         {
-            // The parser's message is included in the placeholder text shown to the user.
-            root = JsonDocument.Parse(json).RootElement;
+            // The parser's message is included in the placeholder text shown to the user. The root
+            // is cloned so the document, and its pooled buffers, can be disposed at once.
+            using var document = JsonDocument.Parse(json);
+            root = document.RootElement.Clone();
         }
         catch (JsonException ex)
         {
@@ -552,9 +554,9 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
         error = null;
         var series = new List<object>();
 
-        // The nested shape is chosen from the first element alone; later elements are then read as
-        // if they had the same shape. An empty series array fails this test and falls through to
-        // the flat branch.
+        // The nested shape is chosen from the first element alone. A later element that is not an
+        // object is skipped, and one without points gives an empty series. An empty series array
+        // fails this test and falls through to the flat branch.
         if (root.TryGetProperty("series", out var seriesEl)
             && seriesEl.ValueKind == JsonValueKind.Array
             && seriesEl.GetArrayLength() > 0
@@ -563,14 +565,16 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
         {
             foreach (var s in seriesEl.EnumerateArray())
             {
-                var label = s.TryGetProperty("label", out var l) ? l.GetString() ?? "(unnamed)" : "(unnamed)";
-                series.Add(new { name = label, data = ExtractPoints(s.GetProperty("points")) });
+                if (s.ValueKind != JsonValueKind.Object) continue;
+                // A missing or non-string label falls back to the default name.
+                var label = s.TryGetProperty("label", out var l) && l.ValueKind == JsonValueKind.String ? l.GetString()! : "(unnamed)";
+                series.Add(new { name = label, data = ExtractPoints(s.TryGetProperty("points", out var points) ? points : default) });
             }
         }
         else if (root.TryGetProperty("series", out var flatSeriesEl)
                  && flatSeriesEl.ValueKind == JsonValueKind.Array)
         {
-            var label = root.TryGetProperty("label", out var l) ? l.GetString() ?? "" : "";
+            var label = root.TryGetProperty("label", out var l) && l.ValueKind == JsonValueKind.String ? l.GetString()! : "";
             // With an empty root series array this adds one series with no points, which the
             // emptiness check below turns into the "no data" message.
             series.Add(new { name = label, data = ExtractPoints(flatSeriesEl) });

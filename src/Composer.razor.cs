@@ -161,6 +161,9 @@ public class Composer : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(28, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, OnFilePicked));
             builder.AddComponentParameter(29, "multiple", true);
             builder.AddComponentParameter(30, "style", "display: none;");
+            // The label below opens the picker through "for"; a disabled input keeps it shut while
+            // a send or upload runs, when picked files would be dropped.
+            builder.AddComponentParameter(31, "disabled", _inputDisabled);
             builder.CloseComponent();
 
             builder.OpenElement(32, "label");
@@ -400,8 +403,8 @@ public class Composer : ComponentBase, IAsyncDisposable
         try
         {
             // GetMultipleFiles throws when more than 10 files are picked. That throw happens
-            // outside the per-file try, so the whole batch fails, and the finally still clears
-            // _uploading.
+            // outside the per-file try, so the whole batch fails and is reported below, and the
+            // finally still clears _uploading.
             foreach (var file in e.GetMultipleFiles(10))
             {
                 try
@@ -431,6 +434,10 @@ public class Composer : ComponentBase, IAsyncDisposable
                     await NotifyError($"Failed to attach \"{file.Name}\": {ex.Message}");
                 }
             }
+        }
+        catch (InvalidOperationException ex)
+        {
+            await NotifyError($"Failed to attach files: {ex.Message}");
         }
         finally
         {

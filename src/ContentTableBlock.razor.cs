@@ -87,7 +87,12 @@ public class ContentTableBlock : ComponentBase
     {
         // Null or empty input gives an empty cell without calling Markdig.
         if (string.IsNullOrEmpty(source)) return string.Empty;
-        var html = Markdown.ToHtml(source, InlinePipeline).Trim();
+        // Rendered through MarkdownRenderer's link check, so a cell's link cannot carry script.
+        using var writer = new StringWriter();
+        var renderer = new Markdig.Renderers.HtmlRenderer(writer) { LinkRewriter = MarkdownRenderer.SafeLink };
+        InlinePipeline.Setup(renderer);
+        renderer.Render(Markdown.Parse(source, InlinePipeline));
+        var html = writer.ToString().Trim();
         // A single cell renders as one <p>…</p> — unwrap it for an inline fragment.
         const string open = "<p>", close = "</p>";
         // Unwrap only when the whole output is a single paragraph. "a\n\nb" renders as

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Sailor.AI.EmbeddedChat.Contracts.Chat;
+using System.Globalization;
 using System.Text.Json;
 
 namespace Sailor.AI.EmbeddedChat;
@@ -77,10 +78,10 @@ public class FormRenderer : ComponentBase
                 // The label's "for" and the control's id both come from FieldId, so they must stay
                 // in step.
                 var id = FieldId(field.Name);
-                // Values are shown through ToString. A prefilled number arrives as a double and a
-                // prefilled boolean shows as "True" or "False".
+                // Values are shown as invariant text, the form a number input takes. A prefilled
+                // number arrives as a double and a prefilled boolean shows as "True" or "False".
                 var value = _values.TryGetValue(field.Name, out var current)
-                    ? current?.ToString() ?? string.Empty
+                    ? Convert.ToString(current, CultureInfo.InvariantCulture) ?? string.Empty
                     : string.Empty;
 
                 __builder.OpenElement(13, "div");
@@ -336,9 +337,9 @@ public class FormRenderer : ComponentBase
         if (raw is null) return null;
         var s = raw.ToString();
         if (string.IsNullOrEmpty(s)) return null;
-        // Parses with the current culture, the same as double.TryParse. Text that doesn't parse is
-        // kept as a string rather than dropped.
-        return double.TryParse(s, out var d)
+        // The browser sends a number input's value as invariant text ("2.5") whatever the server's
+        // culture. Text that doesn't parse is kept as a string rather than dropped.
+        return double.TryParse(s, CultureInfo.InvariantCulture, out var d)
             ? d
             : s;
     }

@@ -27,6 +27,11 @@ public class MarkdownRenderer : ComponentBase
         "<a href=\"(https?://[^\"]+)\"(?![^>]*\\btarget=)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
+    // The scheme of a link target, when it has one; a target without one is relative.
+    private static readonly Regex SchemeRegex = new Regex(
+        "^[a-z][a-z0-9+.-]*:",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
     [Parameter, EditorRequired] public string Source { get; set; } = string.Empty;
     [Parameter] public string PlaceholderText { get; set; } = "(empty)";
 
@@ -93,7 +98,7 @@ public class MarkdownRenderer : ComponentBase
         get
         {
             using var writer = new StringWriter();
-            var renderer = new Markdig.Renderers.HtmlRenderer(writer);
+            var renderer = new Markdig.Renderers.HtmlRenderer(writer) { LinkRewriter = SafeLink };
             Pipeline.Setup(renderer);
             // The replacement must follow Setup, which installs the default table renderer;
             // replacing before it would be overwritten.
@@ -111,6 +116,17 @@ public class MarkdownRenderer : ComponentBase
                 "<a href=\"$1\" target=\"_blank\" rel=\"noopener noreferrer\"");
             return html;
         }
+    }
+
+    /// <summary>
+    /// Markdig writes link and image targets as given, so a <c>javascript:</c> target would run
+    /// script on a click. Targets with a scheme other than http, https or mailto become an inert
+    /// <c>#</c>; relative targets stay.
+    /// </summary>
+    internal static string SafeLink(string url)
+    {
+        var scheme = SchemeRegex.Match(url).Value.ToLowerInvariant();
+        return scheme is "" or "http:" or "https:" or "mailto:" ? url : "#";
     }
 
     /// <summary>

@@ -413,12 +413,13 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
                 ct);
             // A refresh that finishes after navigation, or after another caller already replaced
             // the session, does not overwrite the newer session. The caller then gets whatever
-            // token is current.
+            // token is current, or the fresh one when no session is stored yet.
             if (generation == _navigationGeneration && ReferenceEquals(_session, session))
             {
                 _session = refreshed;
                 return refreshed.AccessToken;
             }
+            return _session?.AccessToken ?? refreshed.AccessToken;
         }
         catch when (session is not null)
         {

@@ -178,6 +178,9 @@ namespace Sailor.AI.EmbeddedChat
                     // and is still released in DisposeAsync.
                     _scrollObserver = await JS.InvokeAsync<IJSObjectReference>(
                         "toolLoopChat.observeTimeline", _timelineRef, _selfRef, 60);
+                    // DisposeAsync clears _selfRef. If it ran during the await, it found no
+                    // observer yet, so the observer that just arrived is disposed here.
+                    if (_selfRef is null) await DisposeAsync();
                 }
                 catch
                 {

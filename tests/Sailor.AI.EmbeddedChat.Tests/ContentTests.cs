@@ -20,7 +20,7 @@ public sealed class ContentTests : BunitContext
               { "type": "text", "text": "**bold**" },
               { "type": "action-chips", "choices": [ { "label": "Yes", "value": "yes please" } ] },
               { "type": "chart", "spec": { "type": "line", "series": [ { "name": "a", "data": [1, 2] } ] } },
-              { "type": "table", "caption": "Cap", "columns": [ "A", "B" ], "rows": [ [ "1" ], [ "2", "3", "4" ] ] },
+              { "type": "table", "caption": "Cap", "columns": [ "A", "[B](javascript:alert(1))" ], "rows": [ [ "1" ], [ "2", "3", "4" ] ] },
               { "type": "citations", "citations": [ { "url": "https://example.org", "title": "Ex" }, { "url": "javascript:alert(1)", "title": "Bad" } ] },
               { "type": "error", "message": "Oops", "detail": "more" },
               { "type": "file", "fileId": "f1", "fileName": "a.pdf", "fileTypeShortName": "PDF" },
@@ -49,23 +49,31 @@ public sealed class ContentTests : BunitContext
         Assert.Single(bubble.FindAll(".sm-chartblock"));
         // Rows are cut or padded to the header's width.
         Assert.Equal(["1", "", "2", "3"], bubble.FindAll(".tl-content-table td").Select(td => td.TextContent));
+        Assert.Equal("#", bubble.Find(".tl-content-table th a").GetAttribute("href"));
         Assert.Equal("https://example.org", Assert.Single(bubble.FindAll(".tl-content-citation a")).GetAttribute("href"));
         Assert.Contains("Oops", bubble.Find(".tl-content-error").TextContent);
         Assert.Equal("a.pdf", bubble.Find(".tl-chat-file-name").TextContent);
         Assert.Equal("plan", bubble.Find(".tl-native-artifact-kind").TextContent);
+
+        // A legacy chart still draws when a label is a number and later entries lack points or are not objects.
+        IRenderedComponent<ChartBlock> legacy = Render<ChartBlock>(p => p.Add(x => x.Json,
+            """{ "series": [ { "label": 7, "points": [ { "capturedAt": "2026-01-01T00:00:00Z", "numericValue": 3 } ] }, { "label": "none" }, 5 ] }"""));
+        Assert.Single(legacy.FindAll(".sm-chartblock"));
+        Assert.Contains("\"name\":\"(unnamed)\"", (string)JSInterop.Invocations["sailorCharts.render"][^1].Arguments[1]!);
     }
 
     [Fact]
     public void MarkdownFramesTablesOpensExternalLinksInANewTabAndEscapesHtml()
     {
         IRenderedComponent<MarkdownRenderer> markdown = Render<MarkdownRenderer>(p => p.Add(x => x.Source,
-            "**Totals**\n| a | b |\n|---|---|\n| 1 | 2 |\nAfter [site](https://example.org) and [here](/local) <script>x</script>"));
+            "**Totals**\n| a | b |\n|---|---|\n| 1 | 2 |\nAfter [site](https://example.org) and [here](/local) <script>x</script> [bad](JavaScript:alert(1))"));
 
         Assert.Equal(["1", "2"], markdown.FindAll(".md-table-frame .md-table-wrap table.markdown-table td").Select(td => td.TextContent));
         Assert.Single(markdown.FindAll(".md-table-frame > .md-table-expand"));
         Assert.Equal("_blank", markdown.Find("a[href='https://example.org']").GetAttribute("target"));
         Assert.Null(markdown.Find("a[href='/local']").GetAttribute("target"));
         Assert.Empty(markdown.FindAll("script"));
+        Assert.Equal("#", markdown.Find("a:last-of-type").GetAttribute("href"));
     }
 
     [Fact]

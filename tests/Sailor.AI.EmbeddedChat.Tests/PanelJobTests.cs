@@ -4,6 +4,7 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
+using System.Globalization;
 using System.Net.Http.Json;
 using Sailor.AI.EmbeddedChat.Contracts.Chat;
 using Sailor.AI.EmbeddedChat.Contracts.Sessions;
@@ -156,14 +157,18 @@ public sealed class PanelJobTests(SailorServerFixture server)
     [Fact]
     public async Task AFormIsSubmittedOrCancelled()
     {
+        // The browser sends a number as "2.5" whatever the server's culture.
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
         using PanelHarness h = await PanelHarness.OpenAsync(server);
         h.Send("form please");
         h.WaitFor(() => Assert.Equal("ann", h.Panel.Find("#form-field-name").GetAttribute("value")));
         Assert.Equal("2", h.Panel.Find("#form-field-count").GetAttribute("value"));
         Assert.Contains("A form is open.", h.Panel.Find(".tl-composer-hint").TextContent);
         h.Panel.Find("#form-field-size").Change("large");
+        h.Panel.Find("#form-field-count").Change("2.5");
+        Assert.Equal("2.5", h.Panel.Find("#form-field-count").GetAttribute("value"));
         h.Panel.Find(".form-renderer form").Submit();
-        h.WaitForText("You entered name = ann, notes = , count = 2, email = , date = , size = large.");
+        h.WaitForText("You entered name = ann, notes = , count = 2.5, email = , date = , size = large.");
 
         h.Send("form again");
         h.WaitFor(() => h.Panel.Find(".form-actions .btn-secondary").Click());
@@ -243,6 +248,10 @@ public sealed class PanelJobTests(SailorServerFixture server)
 
         h.Panel.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(new byte[(50 * 1024 * 1024) + 1], "big.bin"));
         h.WaitFor(() => Assert.Contains("exceeds the maximum size of 50 MB", Assert.Single(errors)));
+
+        // More than ten files at once fail as one batch, reported like the rest.
+        h.Panel.FindComponent<InputFile>().UploadFiles([.. Enumerable.Range(1, 11).Select(i => InputFileContent.CreateFromText("x", $"f{i}.txt"))]);
+        h.WaitFor(() => Assert.StartsWith("Failed to attach files: ", errors[^1]));
     }
 
     [Fact]
