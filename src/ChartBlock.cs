@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using Markdig;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
 
 namespace Sailor.AI.EmbeddedChat;
@@ -100,28 +101,28 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
     /// Sequence numbers are fixed per source position and distinct across both branches so the diff
     /// can tell the placeholder from the chart div.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "sm-chartblock-host");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "sm-chartblock-host");
 
         if (_renderError is not null)
         {
-            __builder.OpenElement(2, "div");
-            __builder.AddAttribute(3, "class", "text-muted small p-2 border rounded");
-            __builder.AddMarkupContent(4, "<i class=\"bi bi-bar-chart-line me-1\"></i>");
-            __builder.AddContent(5, _renderError);
-            __builder.CloseElement();
+            builder.OpenElement(2, "div");
+            builder.AddAttribute(3, "class", "text-muted small p-2 border rounded");
+            builder.AddMarkupContent(4, "<i class=\"bi bi-bar-chart-line me-1\"></i>");
+            builder.AddContent(5, _renderError);
+            builder.CloseElement();
         }
         else
         {
-            __builder.OpenElement(6, "div");
-            __builder.AddAttribute(7, "id", _chartId);
-            __builder.AddAttribute(8, "class", "sm-chartblock");
-            __builder.CloseElement();
+            builder.OpenElement(6, "div");
+            builder.AddAttribute(7, "id", _chartId);
+            builder.AddAttribute(8, "class", "sm-chartblock");
+            builder.CloseElement();
         }
 
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)

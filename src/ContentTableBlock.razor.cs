@@ -28,59 +28,59 @@ public class ContentTableBlock : ComponentBase
     private static readonly MarkdownPipeline InlinePipeline =
         new MarkdownPipelineBuilder().UseAdvancedExtensions().DisableHtml().Build();
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "tl-content-table markdown-content");
-        __builder.AddElementReferenceCapture(2, __value => _root = __value);
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "tl-content-table markdown-content");
+        builder.AddElementReferenceCapture(2, value => _root = value);
         if (!string.IsNullOrWhiteSpace(Block.Caption))
         {
-            __builder.OpenElement(3, "div");
-            __builder.AddAttribute(4, "class", "tl-content-table-caption text-muted small");
-            __builder.AddContent(5, Block.Caption);
-            __builder.CloseElement();
+            builder.OpenElement(3, "div");
+            builder.AddAttribute(4, "class", "tl-content-table-caption text-muted small");
+            builder.AddContent(5, Block.Caption);
+            builder.CloseElement();
         }
-        __builder.OpenElement(6, "div");
-        __builder.AddAttribute(7, "class", "md-table-frame");
-        __builder.OpenElement(8, "div");
-        __builder.AddAttribute(9, "class", "md-table-wrap");
-        __builder.OpenElement(10, "table");
-        __builder.AddAttribute(11, "class", "table table-sm table-striped table-bordered align-middle markdown-table");
-        __builder.OpenElement(12, "thead");
-        __builder.OpenElement(13, "tr");
+        builder.OpenElement(6, "div");
+        builder.AddAttribute(7, "class", "md-table-frame");
+        builder.OpenElement(8, "div");
+        builder.AddAttribute(9, "class", "md-table-wrap");
+        builder.OpenElement(10, "table");
+        builder.AddAttribute(11, "class", "table table-sm table-striped table-bordered align-middle markdown-table");
+        builder.OpenElement(12, "thead");
+        builder.OpenElement(13, "tr");
         // Column headers go through the same inline markdown as cells, so a header can carry bold,
         // code or a link.
         foreach (var column in Block.Columns)
         {
-            __builder.OpenElement(14, "th");
-            __builder.AddAttribute(15, "scope", "col");
-            __builder.AddContent(16, (MarkupString)RenderInline(column));
-            __builder.CloseElement();
+            builder.OpenElement(14, "th");
+            builder.AddAttribute(15, "scope", "col");
+            builder.AddContent(16, (MarkupString)RenderInline(column));
+            builder.CloseElement();
         }
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(17, "\n                ");
-        __builder.OpenElement(18, "tbody");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(17, "\n                ");
+        builder.OpenElement(18, "tbody");
         foreach (var row in Block.Rows)
         {
-            __builder.OpenElement(19, "tr");
+            builder.OpenElement(19, "tr");
             // Cells are counted from Columns, not from the row. A short row gets empty cells and
             // values past the last column are dropped, so every row matches the header's width.
             for (var i = 0; i < Block.Columns.Count; i++)
             {
-                __builder.OpenElement(20, "td");
-                __builder.AddContent(21, (MarkupString)RenderInline(i < row.Count ? row[i] : null));
-                __builder.CloseElement();
+                builder.OpenElement(20, "td");
+                builder.AddContent(21, (MarkupString)RenderInline(i < row.Count ? row[i] : null));
+                builder.CloseElement();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
         }
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(22, "\n        ");
-        __builder.AddMarkupContent(23, "<button type=\"button\" class=\"md-table-expand\" title=\"Expand table\" aria-label=\"Expand table to full screen\">⤢</button>");
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(22, "\n        ");
+        builder.AddMarkupContent(23, "<button type=\"button\" class=\"md-table-expand\" title=\"Expand table\" aria-label=\"Expand table to full screen\">⤢</button>");
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     private static string RenderInline(string? source)

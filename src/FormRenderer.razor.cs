@@ -45,34 +45,34 @@ public class FormRenderer : ComponentBase
     // FormSchema/FormField, and every property lands at its default value.
     private static readonly JsonSerializerOptions SchemaJsonOptions = new() { PropertyNameCaseInsensitive = true };
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "form-renderer");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "form-renderer");
         // A null Schema also lands here. On a first pass with no schema attached, the parse-failed
         // banner shows until the schema arrives.
         if (_parsedSchema is null)
         {
-            __builder.OpenElement(2, "div");
-            __builder.AddAttribute(3, "class", "form-renderer-error");
-            __builder.AddMarkupContent(4, "\n            Form rendering failed — schema could not be parsed.\n            ");
-            __builder.OpenElement(5, "small");
-            __builder.AddContent(6, "tool_use_id: ");
-            __builder.OpenElement(7, "code");
-            __builder.AddContent(8, ToolUseId);
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.OpenElement(2, "div");
+            builder.AddAttribute(3, "class", "form-renderer-error");
+            builder.AddMarkupContent(4, "\n            Form rendering failed — schema could not be parsed.\n            ");
+            builder.OpenElement(5, "small");
+            builder.AddContent(6, "tool_use_id: ");
+            builder.OpenElement(7, "code");
+            builder.AddContent(8, ToolUseId);
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
         else if (_parsedSchema.Fields is null || _parsedSchema.Fields.Count == 0)
         {
-            __builder.AddMarkupContent(9, "<div class=\"form-renderer-empty\">\n            Form has no fields. Nothing to submit.\n        </div>");
+            builder.AddMarkupContent(9, "<div class=\"form-renderer-empty\">\n            Form has no fields. Nothing to submit.\n        </div>");
         }
         else
         {
-            __builder.OpenElement(10, "form");
-            __builder.AddAttribute(11, "onsubmit", EventCallback.Factory.Create<EventArgs>(this, HandleSubmitInternal));
-            __builder.AddEventPreventDefaultAttribute(12, "onsubmit", true);
+            builder.OpenElement(10, "form");
+            builder.AddAttribute(11, "onsubmit", EventCallback.Factory.Create<EventArgs>(this, HandleSubmitInternal));
+            builder.AddEventPreventDefaultAttribute(12, "onsubmit", true);
             foreach (var field in _parsedSchema.Fields)
             {
                 // The label's "for" and the control's id both come from FieldId, so they must stay
@@ -84,161 +84,161 @@ public class FormRenderer : ComponentBase
                     ? Convert.ToString(current, CultureInfo.InvariantCulture) ?? string.Empty
                     : string.Empty;
 
-                __builder.OpenElement(13, "div");
-                __builder.AddAttribute(14, "class", "form-field");
-                __builder.OpenElement(15, "label");
-                __builder.AddAttribute(16, "for", id);
-                __builder.AddContent(17, field.Label);
+                builder.OpenElement(13, "div");
+                builder.AddAttribute(14, "class", "form-field");
+                builder.OpenElement(15, "label");
+                builder.AddAttribute(16, "for", id);
+                builder.AddContent(17, field.Label);
                 if (field.Required)
                 {
-                    __builder.AddMarkupContent(18, "<span class=\"required-marker\">*</span>");
+                    builder.AddMarkupContent(18, "<span class=\"required-marker\">*</span>");
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
 
                 // Field types without a case of their own, including Text, fall to the plain text
                 // input.
                 switch (field.Type)
                 {
                     case FormFieldType.Textarea:
-                        __builder.OpenElement(19, "textarea");
-                        __builder.AddAttribute(20, "id", id);
-                        __builder.AddAttribute(21, "class", "form-control");
-                        __builder.AddAttribute(22, "rows", "4");
-                        __builder.AddAttribute(23, "required", field.Required);
-                        __builder.AddAttribute(24, "placeholder", field.Placeholder);
-                        __builder.AddAttribute(25, "value", value);
+                        builder.OpenElement(19, "textarea");
+                        builder.AddAttribute(20, "id", id);
+                        builder.AddAttribute(21, "class", "form-control");
+                        builder.AddAttribute(22, "rows", "4");
+                        builder.AddAttribute(23, "required", field.Required);
+                        builder.AddAttribute(24, "placeholder", field.Placeholder);
+                        builder.AddAttribute(25, "value", value);
                         // Blazor's onchange follows the DOM change event, so the value is stored
                         // when the edit is committed, not on each keystroke.
-                        __builder.AddAttribute(26, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
+                        builder.AddAttribute(26, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                             e => { _values[field.Name] = e.Value?.ToString(); }));
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         break;
                     case FormFieldType.Number:
-                        __builder.OpenElement(27, "input");
-                        __builder.AddAttribute(28, "id", id);
-                        __builder.AddAttribute(29, "type", "number");
-                        __builder.AddAttribute(30, "class", "form-control");
-                        __builder.AddAttribute(31, "required", field.Required);
-                        __builder.AddAttribute(32, "placeholder", field.Placeholder);
-                        __builder.AddAttribute(33, "value", value);
-                        __builder.AddAttribute(34, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
+                        builder.OpenElement(27, "input");
+                        builder.AddAttribute(28, "id", id);
+                        builder.AddAttribute(29, "type", "number");
+                        builder.AddAttribute(30, "class", "form-control");
+                        builder.AddAttribute(31, "required", field.Required);
+                        builder.AddAttribute(32, "placeholder", field.Placeholder);
+                        builder.AddAttribute(33, "value", value);
+                        builder.AddAttribute(34, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                             e => { _values[field.Name] = ParseNumber(e.Value); }));
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         break;
                     case FormFieldType.Email:
-                        __builder.OpenElement(35, "input");
-                        __builder.AddAttribute(36, "id", id);
-                        __builder.AddAttribute(37, "type", "email");
-                        __builder.AddAttribute(38, "class", "form-control");
-                        __builder.AddAttribute(39, "required", field.Required);
-                        __builder.AddAttribute(40, "placeholder", field.Placeholder);
-                        __builder.AddAttribute(41, "value", value);
-                        __builder.AddAttribute(42, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
+                        builder.OpenElement(35, "input");
+                        builder.AddAttribute(36, "id", id);
+                        builder.AddAttribute(37, "type", "email");
+                        builder.AddAttribute(38, "class", "form-control");
+                        builder.AddAttribute(39, "required", field.Required);
+                        builder.AddAttribute(40, "placeholder", field.Placeholder);
+                        builder.AddAttribute(41, "value", value);
+                        builder.AddAttribute(42, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                             e => { _values[field.Name] = e.Value?.ToString(); }));
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         break;
                     case FormFieldType.Date:
-                        __builder.OpenElement(43, "input");
-                        __builder.AddAttribute(44, "id", id);
-                        __builder.AddAttribute(45, "type", "date");
-                        __builder.AddAttribute(46, "class", "form-control");
-                        __builder.AddAttribute(47, "required", field.Required);
-                        __builder.AddAttribute(48, "value", value);
-                        __builder.AddAttribute(49, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
+                        builder.OpenElement(43, "input");
+                        builder.AddAttribute(44, "id", id);
+                        builder.AddAttribute(45, "type", "date");
+                        builder.AddAttribute(46, "class", "form-control");
+                        builder.AddAttribute(47, "required", field.Required);
+                        builder.AddAttribute(48, "value", value);
+                        builder.AddAttribute(49, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                             e => { _values[field.Name] = e.Value?.ToString(); }));
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         break;
                     case FormFieldType.DateTime:
-                        __builder.OpenElement(50, "input");
-                        __builder.AddAttribute(51, "id", id);
-                        __builder.AddAttribute(52, "type", "datetime-local");
-                        __builder.AddAttribute(53, "class", "form-control");
-                        __builder.AddAttribute(54, "required", field.Required);
-                        __builder.AddAttribute(55, "value", value);
-                        __builder.AddAttribute(56, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
+                        builder.OpenElement(50, "input");
+                        builder.AddAttribute(51, "id", id);
+                        builder.AddAttribute(52, "type", "datetime-local");
+                        builder.AddAttribute(53, "class", "form-control");
+                        builder.AddAttribute(54, "required", field.Required);
+                        builder.AddAttribute(55, "value", value);
+                        builder.AddAttribute(56, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                             e => { _values[field.Name] = e.Value?.ToString(); }));
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         break;
                     case FormFieldType.Select:
-                        __builder.OpenElement(57, "select");
-                        __builder.AddAttribute(58, "id", id);
-                        __builder.AddAttribute(59, "class", "form-control");
-                        __builder.AddAttribute(60, "required", field.Required);
-                        __builder.AddAttribute(61, "value", value);
-                        __builder.AddAttribute(62, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
+                        builder.OpenElement(57, "select");
+                        builder.AddAttribute(58, "id", id);
+                        builder.AddAttribute(59, "class", "form-control");
+                        builder.AddAttribute(60, "required", field.Required);
+                        builder.AddAttribute(61, "value", value);
+                        builder.AddAttribute(62, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                             e => { _values[field.Name] = e.Value?.ToString(); }));
-                        __builder.OpenElement(63, "option");
+                        builder.OpenElement(63, "option");
                         // The empty-valued first option makes a required select reject the
                         // placeholder choice.
-                        __builder.AddAttribute(64, "value");
-                        __builder.AddContent(65, field.Placeholder ?? "Select…");
-                        __builder.CloseElement();
+                        builder.AddAttribute(64, "value");
+                        builder.AddContent(65, field.Placeholder ?? "Select…");
+                        builder.CloseElement();
                         if (field.Options is not null)
                         {
                             foreach (var option in field.Options)
                             {
-                                __builder.OpenElement(66, "option");
-                                __builder.AddAttribute(67, "value", option);
+                                builder.OpenElement(66, "option");
+                                builder.AddAttribute(67, "value", option);
                                 // Selection is also set per option by exact string match against
                                 // the stored value.
-                                __builder.AddAttribute(68, "selected", value == option);
-                                __builder.AddContent(69, option);
-                                __builder.CloseElement();
+                                builder.AddAttribute(68, "selected", value == option);
+                                builder.AddContent(69, option);
+                                builder.CloseElement();
                             }
                         }
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         break;
                     case FormFieldType.File:
                         // No control is rendered, so the field's entry in _values keeps its
                         // prefill, or null, and is submitted as is.
-                        __builder.AddMarkupContent(70, "<div class=\"form-field-stub\">\n                                File upload not yet wired for the tool-loop chat page (see issue #118).\n                                Use a regular text field for now or attach via the legacy uploader.\n                            </div>");
+                        builder.AddMarkupContent(70, "<div class=\"form-field-stub\">\n                                File upload not yet wired for the tool-loop chat page (see issue #118).\n                                Use a regular text field for now or attach via the legacy uploader.\n                            </div>");
                         break;
                     case FormFieldType.Text:
                     default:
-                        __builder.OpenElement(71, "input");
-                        __builder.AddAttribute(72, "id", id);
-                        __builder.AddAttribute(73, "type", "text");
-                        __builder.AddAttribute(74, "class", "form-control");
-                        __builder.AddAttribute(75, "required", field.Required);
-                        __builder.AddAttribute(76, "placeholder", field.Placeholder);
-                        __builder.AddAttribute(77, "value", value);
-                        __builder.AddAttribute(78, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
+                        builder.OpenElement(71, "input");
+                        builder.AddAttribute(72, "id", id);
+                        builder.AddAttribute(73, "type", "text");
+                        builder.AddAttribute(74, "class", "form-control");
+                        builder.AddAttribute(75, "required", field.Required);
+                        builder.AddAttribute(76, "placeholder", field.Placeholder);
+                        builder.AddAttribute(77, "value", value);
+                        builder.AddAttribute(78, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                             e => { _values[field.Name] = e.Value?.ToString(); }));
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         break;
                 }
 
                 if (!string.IsNullOrWhiteSpace(field.HelpText))
                 {
-                    __builder.OpenElement(79, "small");
-                    __builder.AddAttribute(80, "class", "form-field-help");
-                    __builder.AddContent(81, field.HelpText);
-                    __builder.CloseElement();
+                    builder.OpenElement(79, "small");
+                    builder.AddAttribute(80, "class", "form-field-help");
+                    builder.AddContent(81, field.HelpText);
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
             }
 
-            __builder.OpenElement(82, "div");
-            __builder.AddAttribute(83, "class", "form-actions");
-            __builder.OpenElement(84, "button");
-            __builder.AddAttribute(85, "type", "submit");
-            __builder.AddAttribute(86, "class", "btn btn-primary");
+            builder.OpenElement(82, "div");
+            builder.AddAttribute(83, "class", "form-actions");
+            builder.OpenElement(84, "button");
+            builder.AddAttribute(85, "type", "submit");
+            builder.AddAttribute(86, "class", "btn btn-primary");
             // Both buttons stay disabled while a submit or cancel callback is awaited.
-            __builder.AddAttribute(87, "disabled", _submitting);
-            __builder.AddContent(88, _parsedSchema.SubmitLabel ?? "Submit");
-            __builder.CloseElement();
-            __builder.AddMarkupContent(89, "\n                ");
-            __builder.OpenElement(90, "button");
-            __builder.AddAttribute(91, "type", "button");
-            __builder.AddAttribute(92, "class", "btn btn-secondary");
-            __builder.AddAttribute(93, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleCancelInternal));
-            __builder.AddAttribute(94, "disabled", _submitting);
-            __builder.AddMarkupContent(95, "\n                    Cancel\n                ");
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.AddAttribute(87, "disabled", _submitting);
+            builder.AddContent(88, _parsedSchema.SubmitLabel ?? "Submit");
+            builder.CloseElement();
+            builder.AddMarkupContent(89, "\n                ");
+            builder.OpenElement(90, "button");
+            builder.AddAttribute(91, "type", "button");
+            builder.AddAttribute(92, "class", "btn btn-secondary");
+            builder.AddAttribute(93, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleCancelInternal));
+            builder.AddAttribute(94, "disabled", _submitting);
+            builder.AddMarkupContent(95, "\n                    Cancel\n                ");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     protected override void OnParametersSet()

@@ -1,5 +1,6 @@
 using Markdig;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
 using System.Text.RegularExpressions;
 
@@ -11,7 +12,7 @@ namespace Sailor.AI.EmbeddedChat;
 /// </summary>
 public class MarkdownRenderer : ComponentBase
 {
-    private Microsoft.AspNetCore.Components.ElementReference _root;
+    private ElementReference _root;
 
     // Pipeline shared across renderer instances. Markdown via Markdig gives us
     // headings, lists, code fences, inline code, blockquotes, tables and
@@ -44,24 +45,24 @@ public class MarkdownRenderer : ComponentBase
     private string? _renderedSource;
     private string? _renderedPlaceholder;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // An empty Source shows the placeholder span. It captures no element reference and gets no
         // decoration.
         if (string.IsNullOrEmpty(Source))
         {
-            __builder.OpenElement(0, "span");
-            __builder.AddAttribute(1, "class", "text-muted small");
-            __builder.AddContent(2, PlaceholderText);
-            __builder.CloseElement();
+            builder.OpenElement(0, "span");
+            builder.AddAttribute(1, "class", "text-muted small");
+            builder.AddContent(2, PlaceholderText);
+            builder.CloseElement();
             return;
         }
 
-        __builder.OpenElement(3, "div");
-        __builder.AddAttribute(4, "class", "markdown-content");
-        __builder.AddElementReferenceCapture(5, __value => _root = __value);
-        __builder.AddContent(6, (MarkupString)RenderedHtml);
-        __builder.CloseElement();
+        builder.OpenElement(3, "div");
+        builder.AddAttribute(4, "class", "markdown-content");
+        builder.AddElementReferenceCapture(5, value => _root = value);
+        builder.AddContent(6, (MarkupString)RenderedHtml);
+        builder.CloseElement();
     }
 
     /// <summary>

@@ -31,22 +31,22 @@ public class NativeArtifactFallback : ComponentBase
     private string DisplayTitle => Clamp(Title, "Native artifact");
     private string DisplayKind => Clamp(Kind, "unknown kind");
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "tl-native-artifact-fallback");
-        __builder.OpenElement(2, "div");
-        __builder.AddAttribute(3, "class", "tl-native-artifact-title");
-        __builder.AddContent(4, DisplayTitle);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(5, "\n    ");
-        __builder.OpenElement(6, "div");
-        __builder.AddAttribute(7, "class", "tl-native-artifact-kind");
-        __builder.AddContent(8, DisplayKind);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(9, "\n    ");
-        __builder.AddMarkupContent(10, "<div class=\"tl-native-artifact-note\">This view isn't available here.</div>");
-        __builder.CloseElement();
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "tl-native-artifact-fallback");
+        builder.OpenElement(2, "div");
+        builder.AddAttribute(3, "class", "tl-native-artifact-title");
+        builder.AddContent(4, DisplayTitle);
+        builder.CloseElement();
+        builder.AddMarkupContent(5, "\n    ");
+        builder.OpenElement(6, "div");
+        builder.AddAttribute(7, "class", "tl-native-artifact-kind");
+        builder.AddContent(8, DisplayKind);
+        builder.CloseElement();
+        builder.AddMarkupContent(9, "\n    ");
+        builder.AddMarkupContent(10, "<div class=\"tl-native-artifact-note\">This view isn't available here.</div>");
+        builder.CloseElement();
     }
 
     private static string Clamp(string value, string fallback)

@@ -122,79 +122,79 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
     /// </summary>
     public bool IsBusy => _vm?.IsBusy ?? false;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
+        builder.OpenElement(0, "div");
         // The wider layout class applies only when a tab other than None is active and a chat is
         // loaded.
-        __builder.AddAttribute(1, "class", "sailor-embedded-chat tl-main " + (ActiveRightPaneTab != RightPaneTab.None && _vm is not null ? "tl-main-with-logs" : ""));
+        builder.AddAttribute(1, "class", "sailor-embedded-chat tl-main " + (ActiveRightPaneTab != RightPaneTab.None && _vm is not null ? "tl-main-with-logs" : ""));
         if (InitialChatId is null)
         {
-            __builder.AddMarkupContent(2, "<div class=\"tl-empty-pane\"><h4>Select a chat to get started.</h4></div>");
+            builder.AddMarkupContent(2, "<div class=\"tl-empty-pane\"><h4>Select a chat to get started.</h4></div>");
         }
         else if (_vm is null)
         {
-            __builder.AddMarkupContent(3, "<div class=\"tl-empty-pane\">Loading…</div>");
+            builder.AddMarkupContent(3, "<div class=\"tl-empty-pane\">Loading…</div>");
         }
         else
         {
-            __builder.OpenComponent<ChatHeader>(4);
-            __builder.AddComponentParameter(5, "Title", _vm.Title);
-            __builder.AddComponentParameter(6, "Status", _vm.Status);
-            __builder.AddComponentParameter(7, "ActiveRightPaneTab", ActiveRightPaneTab);
+            builder.OpenComponent<ChatHeader>(4);
+            builder.AddComponentParameter(5, "Title", _vm.Title);
+            builder.AddComponentParameter(6, "Status", _vm.Status);
+            builder.AddComponentParameter(7, "ActiveRightPaneTab", ActiveRightPaneTab);
             // Tabs show only when the host handles tab selection, since the panel never changes
             // ActiveRightPaneTab itself.
-            __builder.AddComponentParameter(8, "ShowRightPaneTabs", OnSelectRightPaneTab.HasDelegate);
-            __builder.AddComponentParameter(9, "Usage", _vm.Usage);
-            __builder.AddComponentParameter(10, "Model", _vm.Model);
-            __builder.AddComponentParameter(11, "ContextWindow", _vm.ContextWindow);
-            __builder.AddComponentParameter(12, "Pricing", _vm.Pricing);
-            __builder.AddComponentParameter(13, "Connection", _vm.Connection);
-            __builder.AddComponentParameter(14, "OnRename", EventCallback.Factory.Create<string>(this, HandleRename));
-            __builder.AddComponentParameter(15, "OnArchive", EventCallback.Factory.Create(this, HandleArchive));
-            __builder.AddComponentParameter(16, "OnRestore", EventCallback.Factory.Create(this, HandleRestore));
-            __builder.AddComponentParameter(17, "ShowReasoning", _vm.ShowReasoning);
-            __builder.AddComponentParameter(18, "ShowReasoningToggle", Configuration.EnableReasoningToggle);
-            __builder.AddComponentParameter(19, "OnToggleShowReasoning", EventCallback.Factory.Create<bool>(this, HandleToggleShowReasoning));
-            __builder.AddComponentParameter(20, "OnSelectRightPaneTab", EventCallback.Factory.Create<RightPaneTab>(this, OnSelectRightPaneTab));
-            __builder.CloseComponent();
+            builder.AddComponentParameter(8, "ShowRightPaneTabs", OnSelectRightPaneTab.HasDelegate);
+            builder.AddComponentParameter(9, "Usage", _vm.Usage);
+            builder.AddComponentParameter(10, "Model", _vm.Model);
+            builder.AddComponentParameter(11, "ContextWindow", _vm.ContextWindow);
+            builder.AddComponentParameter(12, "Pricing", _vm.Pricing);
+            builder.AddComponentParameter(13, "Connection", _vm.Connection);
+            builder.AddComponentParameter(14, "OnRename", EventCallback.Factory.Create<string>(this, HandleRename));
+            builder.AddComponentParameter(15, "OnArchive", EventCallback.Factory.Create(this, HandleArchive));
+            builder.AddComponentParameter(16, "OnRestore", EventCallback.Factory.Create(this, HandleRestore));
+            builder.AddComponentParameter(17, "ShowReasoning", _vm.ShowReasoning);
+            builder.AddComponentParameter(18, "ShowReasoningToggle", Configuration.EnableReasoningToggle);
+            builder.AddComponentParameter(19, "OnToggleShowReasoning", EventCallback.Factory.Create<bool>(this, HandleToggleShowReasoning));
+            builder.AddComponentParameter(20, "OnSelectRightPaneTab", EventCallback.Factory.Create<RightPaneTab>(this, OnSelectRightPaneTab));
+            builder.CloseComponent();
 
-            __builder.OpenComponent<Timeline>(21);
-            __builder.AddComponentParameter(22, "ViewModel", _vm);
-            __builder.AddComponentParameter(23, "FileTransfer", FileTransfer);
-            __builder.AddComponentParameter(24, "ArtifactRendererRegistry", ArtifactRendererRegistry);
-            __builder.AddComponentParameter(25, "OnFormSubmit", EventCallback.Factory.Create<FormRenderer.FormSubmission>(this, HandleFormSubmit));
-            __builder.AddComponentParameter(26, "OnFormCancel", EventCallback.Factory.Create<string>(this, HandleFormCancel));
-            __builder.AddComponentParameter(27, "OnMutationDecision", EventCallback.Factory.Create<MutationReviewDecision>(this, HandleMutationDecision));
-            __builder.AddComponentParameter(28, "OnChipClicked", EventCallback.Factory.Create<string>(this, HandleChipClicked));
+            builder.OpenComponent<Timeline>(21);
+            builder.AddComponentParameter(22, "ViewModel", _vm);
+            builder.AddComponentParameter(23, "FileTransfer", FileTransfer);
+            builder.AddComponentParameter(24, "ArtifactRendererRegistry", ArtifactRendererRegistry);
+            builder.AddComponentParameter(25, "OnFormSubmit", EventCallback.Factory.Create<FormRenderer.FormSubmission>(this, HandleFormSubmit));
+            builder.AddComponentParameter(26, "OnFormCancel", EventCallback.Factory.Create<string>(this, HandleFormCancel));
+            builder.AddComponentParameter(27, "OnMutationDecision", EventCallback.Factory.Create<MutationReviewDecision>(this, HandleMutationDecision));
+            builder.AddComponentParameter(28, "OnChipClicked", EventCallback.Factory.Create<string>(this, HandleChipClicked));
             // Keying by chat id makes Blazor create a fresh Timeline when the chat changes,
             // instead of reusing one that still holds the old chat's state.
-            __builder.SetKey(_vm.ChatId);
-            __builder.AddComponentReferenceCapture(29, value => _timeline = (Timeline)value);
-            __builder.CloseComponent();
+            builder.SetKey(_vm.ChatId);
+            builder.AddComponentReferenceCapture(29, value => _timeline = (Timeline)value);
+            builder.CloseComponent();
 
-            __builder.OpenComponent<Composer>(30);
-            __builder.AddComponentParameter(31, "FormOpen", _vm.OpenFormToolUseId is not null);
-            __builder.AddComponentParameter(32, "ReviewOpen", _vm.ReviewOpen);
-            __builder.AddComponentParameter(33, "IsBusy", _vm.IsBusy);
-            __builder.AddComponentParameter(34, "FileTransfer", FileTransfer);
-            __builder.AddComponentParameter(35, "NotificationSink", NotificationSink);
-            __builder.AddComponentParameter(36, "EnableAttachments", Configuration.EnableAttachments);
-            __builder.AddComponentParameter(37, "OnSend", EventCallback.Factory.Create<Composer.ComposerSubmission>(this, HandleSend));
-            __builder.AddComponentParameter(38, "OnStop", EventCallback.Factory.Create(this, HandleStop));
-            __builder.AddComponentParameter(39, "OnSlashCommand", EventCallback.Factory.Create<string>(this, HandleSlashCommand));
-            __builder.CloseComponent();
+            builder.OpenComponent<Composer>(30);
+            builder.AddComponentParameter(31, "FormOpen", _vm.OpenFormToolUseId is not null);
+            builder.AddComponentParameter(32, "ReviewOpen", _vm.ReviewOpen);
+            builder.AddComponentParameter(33, "IsBusy", _vm.IsBusy);
+            builder.AddComponentParameter(34, "FileTransfer", FileTransfer);
+            builder.AddComponentParameter(35, "NotificationSink", NotificationSink);
+            builder.AddComponentParameter(36, "EnableAttachments", Configuration.EnableAttachments);
+            builder.AddComponentParameter(37, "OnSend", EventCallback.Factory.Create<Composer.ComposerSubmission>(this, HandleSend));
+            builder.AddComponentParameter(38, "OnStop", EventCallback.Factory.Create(this, HandleStop));
+            builder.AddComponentParameter(39, "OnSlashCommand", EventCallback.Factory.Create<string>(this, HandleSlashCommand));
+            builder.CloseComponent();
 
             var preview = _vm.ActiveLivePreview;
             if (preview is not null && LivePreviewContent is not null)
             {
-                __builder.AddContent(40, LivePreviewContent(new EmbeddedLivePreviewContext(
+                builder.AddContent(40, LivePreviewContent(new EmbeddedLivePreviewContext(
                     preview,
                     FormOpen: _vm.OpenFormToolUseId is not null,
                     Dismiss: EventCallback.Factory.Create(this, () => _vm?.DismissLivePreview()))));
             }
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
 
