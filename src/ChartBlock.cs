@@ -54,7 +54,7 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
     [Parameter]
     public string DateTimeFormat { get; set; } = "dd/MM/yyyy hh:mm TT";
 
-    [Inject] private IJSRuntime _js { get; set; } = default!;
+    [Inject] private IJSRuntime JS { get; set; } = default!;
 
     /// <summary>
     /// When set, the placeholder replaces the chart div, so no element with _chartId exists in the
@@ -155,7 +155,7 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
             _renderError = error;
             try
             {
-                await _js.InvokeVoidAsync("sailorCharts.destroy", _chartId);
+                await JS.InvokeVoidAsync("sailorCharts.destroy", _chartId);
             }
             catch (JSDisconnectedException) { /* circuit gone */ }
             catch (JSException) { /* harmless */ }
@@ -171,7 +171,7 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
         try
         {
             var optionsJson = JsonSerializer.Serialize(options, _apexJson);
-            await _js.InvokeVoidAsync("sailorCharts.render", _chartId, optionsJson);
+            await JS.InvokeVoidAsync("sailorCharts.render", _chartId, optionsJson);
         }
         catch (JSDisconnectedException) { /* circuit gone */ }
         catch (TaskCanceledException) { /* circuit gone */ }
@@ -672,7 +672,7 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
         {
             // Called regardless of whether a chart was ever rendered or already destroyed on the
             // error path.
-            await _js.InvokeVoidAsync("sailorCharts.destroy", _chartId);
+            await JS.InvokeVoidAsync("sailorCharts.destroy", _chartId);
         }
         catch
         {

@@ -93,7 +93,7 @@ public class Composer : ComponentBase, IAsyncDisposable
     /// Whether the input should currently be blocked from editing/sending (an upload or an
     /// in-flight submit is in progress, or the host has disabled it).
     /// </summary>
-    private bool _inputDisabled => _sending || IsBusy || _uploading || ReviewOpen;
+    private bool InputDisabled => _sending || IsBusy || _uploading || ReviewOpen;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -135,7 +135,7 @@ public class Composer : ComponentBase, IAsyncDisposable
                 builder.AddAttribute(17, "type", "button");
                 builder.AddAttribute(18, "class", "tl-composer-chip-close");
                 builder.AddAttribute(19, "title", "Remove attachment");
-                builder.AddAttribute(20, "disabled", _inputDisabled);
+                builder.AddAttribute(20, "disabled", InputDisabled);
                 builder.AddAttribute(21, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveAttachment(att)));
                 builder.AddMarkupContent(22, "×");
                 builder.CloseElement();
@@ -163,14 +163,14 @@ public class Composer : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(30, "style", "display: none;");
             // The label below opens the picker through "for"; a disabled input keeps it shut while
             // a send or upload runs, when picked files would be dropped.
-            builder.AddComponentParameter(31, "disabled", _inputDisabled);
+            builder.AddComponentParameter(31, "disabled", InputDisabled);
             builder.CloseComponent();
 
             builder.OpenElement(32, "label");
             builder.AddAttribute(33, "class", "btn btn-outline-secondary tl-composer-attach");
             builder.AddAttribute(34, "for", _fileInputId);
             builder.AddAttribute(35, "title", "Attach files");
-            builder.AddAttribute(36, "disabled", _inputDisabled);
+            builder.AddAttribute(36, "disabled", InputDisabled);
             builder.AddMarkupContent(37, "<i class=\"bi bi-paperclip\"></i>");
             builder.CloseElement();
         }
@@ -180,7 +180,7 @@ public class Composer : ComponentBase, IAsyncDisposable
         builder.AddAttribute(40, "class", "tl-composer-textarea");
         builder.AddAttribute(41, "rows", "2");
         builder.AddAttribute(42, "placeholder", Placeholder);
-        builder.AddAttribute(43, "disabled", _inputDisabled);
+        builder.AddAttribute(43, "disabled", InputDisabled);
         // Bound through oninput rather than onchange, so _text follows every keystroke. A keyboard
         // send from JS therefore sees the current draft without waiting for a blur.
         builder.AddAttribute(44, "value", BindConverter.FormatValue(_text));
@@ -189,7 +189,7 @@ public class Composer : ComponentBase, IAsyncDisposable
         builder.CloseElement();
 
         // While busy, stop replaces send. Stop is gated only by _cancelling, not by
-        // _inputDisabled, so it stays usable during the very turn that disables everything else.
+        // InputDisabled, so it stays usable during the very turn that disables everything else.
         if (IsBusy)
         {
             builder.OpenElement(46, "button");
@@ -208,7 +208,7 @@ public class Composer : ComponentBase, IAsyncDisposable
             builder.AddAttribute(55, "class", "btn btn-primary tl-composer-send");
             // Mirrors the guard at the top of SendInternal, so a click and a keyboard send are
             // refused under the same conditions.
-            builder.AddAttribute(56, "disabled", _inputDisabled || !CanSend());
+            builder.AddAttribute(56, "disabled", InputDisabled || !CanSend());
             builder.AddAttribute(57, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SendInternal));
             builder.AddContent(58, _sending ? "…" : "Send");
             builder.CloseElement();
@@ -332,7 +332,7 @@ public class Composer : ComponentBase, IAsyncDisposable
     /// </summary>
     private async Task SendInternal()
     {
-        if (_inputDisabled || !CanSend())
+        if (InputDisabled || !CanSend())
         {
             return;
         }
@@ -392,7 +392,7 @@ public class Composer : ComponentBase, IAsyncDisposable
 
     private async Task OnFilePicked(InputFileChangeEventArgs e)
     {
-        if (_inputDisabled || FileTransfer is null)
+        if (InputDisabled || FileTransfer is null)
         {
             return;
         }

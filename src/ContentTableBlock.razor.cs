@@ -107,7 +107,7 @@ public class ContentTableBlock : ComponentBase
         return html;
     }
 
-    [Inject] private IJSRuntime _js { get; set; } = null!;
+    [Inject] private IJSRuntime JS { get; set; } = null!;
 
     /// <summary>
     /// This runs after every render, not only the first, so a re-rendered table is decorated again.
@@ -118,7 +118,7 @@ public class ContentTableBlock : ComponentBase
     {
         try
         {
-            await _js.InvokeVoidAsync("sailorMarkdown.decorate", _root);
+            await JS.InvokeVoidAsync("sailorMarkdown.decorate", _root);
         }
         catch (JSDisconnectedException) { }
         catch (TaskCanceledException) { }

@@ -84,7 +84,7 @@ public class MarkdownRenderer : ComponentBase
         if (!_needsDecoration) return;   // empty/placeholder state carries no artefacts
         try
         {
-            await _js.InvokeVoidAsync("sailorMarkdown.decorate", _root);
+            await JS.InvokeVoidAsync("sailorMarkdown.decorate", _root);
             _needsDecoration = false;    // only after the interop call succeeded
         }
         catch (JSDisconnectedException) { }
@@ -92,7 +92,7 @@ public class MarkdownRenderer : ComponentBase
         catch (JSException) { }
     }
 
-    [Inject] private IJSRuntime _js { get; set; } = null!;
+    [Inject] private IJSRuntime JS { get; set; } = null!;
 
     private string RenderedHtml
     {

@@ -201,7 +201,7 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
     /// <summary>
     /// IJSRuntime injected by Microsoft.AspNetCore.Components.
     /// </summary>
-    [Microsoft.AspNetCore.Components.Inject] private Microsoft.JSInterop.IJSRuntime JS { set; get; } = default!;
+    [Inject] private Microsoft.JSInterop.IJSRuntime JS { get; set; } = default!;
 
     // ------------------------------------------------------------------
     // Parameter handling — switching ChatId triggers a full reload.
@@ -1237,7 +1237,7 @@ public partial class SailorChatPanel : ComponentBase, IAsyncDisposable
 
     // ------------------------------------------------------------------
 
-    [Microsoft.AspNetCore.Components.Inject] private ILogger<SailorChatPanel> Logger { set; get; } = default!;
+    [Inject] private ILogger<SailorChatPanel> Logger { get; set; } = default!;
     public async ValueTask DisposeAsync()
     {
         // Set first so a render already waiting in HandleViewModelChanged skips StateHasChanged.
