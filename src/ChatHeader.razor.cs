@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Sailor.AI.EmbeddedChat.Contracts.Chat;
 
 namespace Sailor.AI.EmbeddedChat;
 
@@ -13,7 +14,8 @@ public class ChatHeader : ComponentBase
 {
     [Parameter][EditorRequired] public string Title { get; set; } = "";
     /// <summary>
-    /// Only the value 1 renders Restore. Every other value, including 0, renders Archive.
+    /// Only <see cref="ChatStatus.Archived"/> renders Restore. Every other value, including
+    /// <see cref="ChatStatus.Active"/>, renders Archive.
     /// </summary>
     [Parameter] public int Status { get; set; }
     [Parameter] public TokenUsageSnapshot Usage { get; set; } = TokenUsageSnapshot.Empty;
@@ -24,7 +26,7 @@ public class ChatHeader : ComponentBase
     [Parameter] public int? ContextWindow { get; set; }
 
     /// <summary>Pricing for <see cref="Model"/>, passed on to the usage badge.</summary>
-    [Parameter] public Contracts.Chat.ModelPricingDto? Pricing { get; set; }
+    [Parameter] public ModelPricingDto? Pricing { get; set; }
 
     /// <summary>Health of the streaming connection — shown as a dot + label in the header.</summary>
     [Parameter] public ChatConnectionStatus Connection { get; set; }
@@ -175,7 +177,7 @@ public class ChatHeader : ComponentBase
             builder.CloseElement();
         }
 
-        if (Status == 1)
+        if (Status == ChatStatus.Archived)
         {
             builder.OpenElement(66, "button");
             builder.AddAttribute(67, "class", "btn btn-sm btn-outline-secondary");

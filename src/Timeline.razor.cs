@@ -410,12 +410,12 @@ namespace Sailor.AI.EmbeddedChat
         private string? FindResultContent(string toolUseId)
         {
             // Prefer a real tool-turn committed to ViewModel.Turns first.
-            var realTurn = System.Linq.Enumerable.FirstOrDefault(ViewModel.Turns,
+            var realTurn = ViewModel.Turns.FirstOrDefault(
                 t => t.Role == "tool" && t.ToolUseId == toolUseId);
             if (realTurn is not null)
                 return realTurn.Content;
             // Otherwise fall back to the assistant turn's own tool result preview.
-            return System.Linq.Enumerable.FirstOrDefault(ViewModel.Turns,
+            return ViewModel.Turns.FirstOrDefault(
                 t => t.Role == "assistant" && t.ToolUseId == toolUseId)?.ToolResultPreview;
         }
 
@@ -426,7 +426,7 @@ namespace Sailor.AI.EmbeddedChat
         {
             if (string.IsNullOrEmpty(toolUseId))
                 return false;
-            return System.Linq.Enumerable.Any(ViewModel.Turns,
+            return ViewModel.Turns.Any(
                 t => t.Role == "assistant" && t.ToolUseId == toolUseId);
         }
     }
