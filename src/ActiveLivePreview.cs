@@ -1,7 +1,7 @@
 namespace Sailor.AI.EmbeddedChat;
 
 /// <summary>
-/// Wave 21 — the slice of <see cref="ChatShellState"/> the inline VML card reads. The card
+/// The slice of <see cref="ChatShellState"/> the inline VML card reads. The card
 /// re-mounts the ONE persistent live-preview overlay (<c>ChatShellState.HostsLivePreview</c>)
 /// INTO its body when the env revision of a mutation-review tool call lands on its turn, and
 /// renders a status placeholder while the open-tool is still running. Every field is sourced

@@ -67,10 +67,10 @@ public sealed class ChatViewModel
     /// back to live registry pricing in that case.</summary>
     public ModelPricingDto? Pricing { get; private set; }
 
-    /// <summary>Item #7: cumulative token + call counts for this chat.</summary>
+    /// <summary>Cumulative token + call counts for this chat.</summary>
     public TokenUsageSnapshot Usage { get; private set; } = TokenUsageSnapshot.Empty;
 
-    /// <summary>Item #3: rolling in-memory log of diagnostic events the drawer renders.</summary>
+    /// <summary>Rolling in-memory log of diagnostic events the drawer renders.</summary>
     public List<DiagnosticEntry> DiagnosticEvents { get; } = new();
 
     /// <summary>
@@ -268,7 +268,7 @@ public sealed class ChatViewModel
 
     public void HandleReasoningDelta(ReasoningDeltaPayload p)
     {
-        // Item #4 — same partial-delta guard as `HandleTextDelta`, so a reasoning delta landing
+        // Same partial-delta guard as `HandleTextDelta`, so a reasoning delta landing
         // after a cancel finalisation can't open a phantom streaming turn.
         if (!IsBusy && StreamingTurn is null) return;
 
@@ -344,7 +344,7 @@ public sealed class ChatViewModel
 
     public void HandleTurnCompleted(TurnCompletedPayload payload)
     {
-        // Item #2: replace the live draft with the authoritative content from the server.
+        // Replace the live draft with the authoritative content from the server.
         // The background LlmTurnService persists the final assistant turn before publishing
         // TurnCompletedEvent, so we use that text as the source of truth — it's identical to
         // the streaming accumulation under normal operation but avoids the one-frame gap
@@ -414,7 +414,7 @@ public sealed class ChatViewModel
     }
 
     /// <summary>
-    /// Item #5 — the agent loop hit <c>MaxIterations</c> before producing a text-only stop. The
+    /// The agent loop hit <c>MaxIterations</c> before producing a text-only stop. The
     /// turn is reported "completed" so the composer unblocks, but we surface a typed label
     /// so the user can tell "the AI answered" from "the AI
     /// hit its tool budget". Ends the spinner and flushes any in-flight streaming text.
@@ -428,7 +428,7 @@ public sealed class ChatViewModel
     }
 
     /// <summary>
-    /// Item #14 — a mutation tool needs human accept/reject before the turn can proceed.
+    /// A mutation tool needs human accept/reject before the turn can proceed.
     /// The pending-mutation card is appended; the standard <c>ToolUseCompletedEvent</c> for
     /// the same <c>tool_use_id</c> follows once the user resolves it (accept → tool
     /// executes; reject/abstain → error tool_result the AI sees).
@@ -623,7 +623,7 @@ public sealed class ChatViewModel
     }
 
     /// <summary>
-    /// Item #17 — rich content blocks from the AI. When <c>TurnIndex</c> matches an existing
+    /// Rich content blocks from the AI. When <c>TurnIndex</c> matches an existing
     /// assistant turn, backfill <see cref="TurnViewModel.Blocks"/> on that turn. Otherwise
     /// fall back to the streaming turn (same pattern as <see cref="HandleToolUseImage"/>),
     /// which renders the blocks at the bottom of the conversation.
@@ -724,7 +724,7 @@ public sealed class ChatViewModel
     }
 
     /// <summary>
-    /// Item #7: appends a chat event to the diagnostics ring. Caller is responsible for both
+    /// Appends a chat event to the diagnostics ring. Caller is responsible for both
     /// supplying the envelope's wire <paramref name="eventType"/> and digesting the raw payload
     /// with the per-type helper so the dock can render structured fields. Invoked from the
     /// universal <c>client.OnEvent</c> catch-all so even unknown types land in the ring.
@@ -759,7 +759,7 @@ public sealed class ChatViewModel
     }
 
     /// <summary>
-    /// Item #7: drops every event the drawer rendered down to an empty list. Used by the
+    /// Drops every event the drawer rendered down to an empty list. Used by the
     /// drawer's "clear" button to reset the triage buffer without touching the server-side
     /// audit log (which always survives).
     /// </summary>
@@ -771,7 +771,7 @@ public sealed class ChatViewModel
     }
 
     /// <summary>
-    /// Item #7: pulls the last N persisted events from the audit log and preloads the
+    /// Pulls the last N persisted events from the audit log and preloads the
     /// diagnostics ring. Used by the drawer's history mode so triage works on a chat that
     /// ended three turns ago — the in-memory ring would be empty by then.
     /// </summary>
@@ -888,7 +888,7 @@ public sealed class ChatViewModel
     {
         if (StreamingTurn is null) return;
         // Promote the streaming buffer to a committed turn so subsequent interleaved text
-        // gets its own bubble rather than appending to the same one (item #13 — the AI
+        // gets its own bubble rather than appending to the same one (the AI
         // talks before and after tool calls).
         if (!string.IsNullOrEmpty(StreamingTurn.Content) || !string.IsNullOrWhiteSpace(StreamingTurn.Reasoning))
         {

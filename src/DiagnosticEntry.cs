@@ -7,7 +7,7 @@ namespace Sailor.AI.EmbeddedChat;
 /// <summary>
 /// In-memory record of a single SignalR event the embedded widget received over the live turn.
 /// Rendered in the collapsible diagnostics section under each assistant bubble
-/// (DLETTERS-135 follow-up #3 — devs need to see what the widget actually saw, not just a summary).
+/// (devs need to see what the widget actually saw, not just a summary).
 /// </summary>
 /// <remarks>
 /// The <see cref="FullPayloadJson"/> captures the event payload as the source-of-truth

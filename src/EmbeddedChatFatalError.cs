@@ -1,7 +1,7 @@
 namespace Sailor.AI.EmbeddedChat;
 
 /// <summary>
-/// DLETTERS-168 — a fatal error that consumers should surface as a prominent
+/// A fatal error that consumers should surface as a prominent
 /// message rather than rolling it into generic diagnostics output.
 /// </summary>
 /// <param name="Code">

@@ -4,7 +4,7 @@ using Sailor.AI.Integration.Contracts.Mutations;
 
 namespace Sailor.AI.EmbeddedChat;
 
-/// <summary>Structured card state parsed from <c>mutation_review_created</c> (DLETTERS-160a).</summary>
+/// <summary>Structured card state parsed from <c>mutation_review_created</c>.</summary>
 public sealed record MutationReviewCardState(
     Guid OperationId,
     string ToolUseId,

@@ -2,5 +2,5 @@ using System;
 
 namespace Sailor.AI.EmbeddedChat;
 
-/// <summary>Local mutation review Approve/Decline result (DLETTERS-160b ack slice).</summary>
+/// <summary>Local mutation review Approve/Decline result.</summary>
 public sealed record MutationReviewDecision(Guid OperationId, string Decision);

@@ -11,7 +11,7 @@ namespace Sailor.AI.EmbeddedChat;
 /// shell's file id (consumed natively; not part of the browser endpoint).
 /// Files the user attached via the API (this feature's attach flow) are NOT displayed
 /// on the turn — that proposal was withdrawn after human review, which found routine file
-/// handling badges on every turn noise (Wave 14 retro finding 2). The model still sees
+/// handling badges on every turn noise. The model still sees
 /// attachments through the ordinary native-file mechanism.
 /// </summary>
 public sealed record ToolImageRef(string FileId, string Path, string Caption, string MimeType);

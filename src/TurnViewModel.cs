@@ -21,7 +21,7 @@ public sealed class TurnViewModel
     public List<ToolFileRef> Files { get; } = [];
 
     /// <summary>
-    /// Wave 21 inline VML card state. Populated for the YamState{Confirm,Apply}Tool slot turn
+    /// Inline VML card state. Populated for the YamState{Confirm,Apply}Tool slot turn
     /// when the rich result JSON is present in <c>ToolUseCompletedEvent.ResultJson</c> — at that
     /// point the raw JSON payload is parsed into typed slices by
     /// <see cref="MutationReviewCardState.TryParse"/>. Stays null on every other tool slot.
@@ -29,7 +29,7 @@ public sealed class TurnViewModel
     public MutationReviewCardState MutationReview { get; set; }
 
     /// <summary>
-    /// Wave 19: reasoning trace of this turn (assistant only, null when absent). Populated from
+    /// Reasoning trace of this turn (assistant only, null when absent). Populated from
     /// <see cref="ChatTurnDto.Reasoning"/> on transcript load and from live thinking-delta
     /// accumulation. The renderer draws it above the response text in a collapsible block.
     /// </summary>
