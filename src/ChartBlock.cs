@@ -339,7 +339,7 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
             },
         };
 
-        var options = new
+        return new
         {
             chart = new { type = chartType, height = 320, width = "100%", toolbar = new { show = false }, zoom = new { enabled = false }, stacked },
             title = title is null ? null : new { text = title, align = "left" },
@@ -357,7 +357,6 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
             legend = new { show = series.Count > 1, position = "bottom" },
             series
         };
-        return options;
     }
 
     /// <summary>
@@ -418,7 +417,7 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
         if (labels is null || labels.Length == 0)
             labels = Enumerable.Range(1, values.Length).Select(i => $"#{i}").ToArray();
 
-        var options = new
+        return new
         {
             chart = new { type, height = 320, width = "100%", toolbar = new { show = false }, zoom = new { enabled = false } },
             title = title is null ? null : new { text = title, align = "left" },
@@ -427,7 +426,6 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
             legend = new { position = "right" },
             dataLabels = new { enabled = true }
         };
-        return options;
     }
 
     /// <summary>
@@ -464,7 +462,7 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
             ? catsEl.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.String ? e.GetString() ?? "" : e.ToString()).ToArray()
             : Array.Empty<string>();
 
-        var options = new
+        return new
         {
             chart = new { type = "radar", height = 360, width = "100%", toolbar = new { show = false }, zoom = new { enabled = false } },
             title = title is null ? null : new { text = title, align = "left" },
@@ -472,7 +470,6 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
             series,
             legend = new { show = series.Count > 1, position = "bottom" }
         };
-        return options;
     }
 
     /// <summary>
@@ -593,7 +590,7 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
             return null;
         }
 
-        var options = new
+        return new
         {
             chart = new
             {
@@ -615,7 +612,6 @@ public class ChartBlock : ComponentBase, IAsyncDisposable
             legend = new { show = series.Count > 1 },
             series
         };
-        return options;
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Sailor.AI.EmbeddedChat;
 using Sailor.AI.EmbeddedChat.Contracts.Chat;
 using Sailor.AI.EmbeddedChat.Contracts.Content;
 using Sailor.AI.EmbeddedChat.Contracts.Events;

@@ -295,7 +295,7 @@ public class FormRenderer : ComponentBase
         return v.ValueKind switch
         {
             JsonValueKind.String => v.GetString(),
-            JsonValueKind.Number => v.TryGetDouble(out var d) ? d : (object?)null,
+            JsonValueKind.Number => v.TryGetDouble(out var d) ? d : null,
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.Null => null,

@@ -105,23 +105,22 @@ public sealed class TurnViewModel
             catch (JsonException) { }
         }
 
-            // Blocks are decoded only for plain assistant messages, so tool slots and user rows
-            // get null even when the stored turn has blocks. A stored turn's ToolStatus is only
-            // ever Done or Error, never Running. Truncation is always reported as false here.
-            var vm = new TurnViewModel
-            {
-                Id = t.Id,
-                TurnIndex = t.TurnIndex,
-                Role = t.Role,
-                Content = t.Content,
-                Blocks = t.Role == "assistant" && string.IsNullOrEmpty(t.ToolUseId) ? t.Blocks is { } rawBlocks ? ContentBlockCodec.ReadBlocks(rawBlocks) : null : null,
-                ToolUseId = t.ToolUseId,
-                ToolName = t.ToolName,
-                IsError = errored,
-                ToolStatus = isToolSlot ? errored ? ToolUseStatus.Error : ToolUseStatus.Done : null,
-                ToolArguments = args,
-                ToolArgumentsTruncated = false
-            };
-            return vm;
+        // Blocks are decoded only for plain assistant messages, so tool slots and user rows
+        // get null even when the stored turn has blocks. A stored turn's ToolStatus is only
+        // ever Done or Error, never Running. Truncation is always reported as false here.
+        return new TurnViewModel
+        {
+            Id = t.Id,
+            TurnIndex = t.TurnIndex,
+            Role = t.Role,
+            Content = t.Content,
+            Blocks = t.Role == "assistant" && string.IsNullOrEmpty(t.ToolUseId) ? t.Blocks is { } rawBlocks ? ContentBlockCodec.ReadBlocks(rawBlocks) : null : null,
+            ToolUseId = t.ToolUseId,
+            ToolName = t.ToolName,
+            IsError = errored,
+            ToolStatus = isToolSlot ? errored ? ToolUseStatus.Error : ToolUseStatus.Done : null,
+            ToolArguments = args,
+            ToolArgumentsTruncated = false
+        };
     }
 }
